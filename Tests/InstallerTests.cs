@@ -97,6 +97,8 @@ namespace GalleVel.Tests
         public void Dispose()
         {
             closer.Dispose();
+            foreach (Form dialog in seen)
+                dialog.Dispose();
             Form.Dispose();
             Directory.Delete(WorkingDirectory, true);
         }

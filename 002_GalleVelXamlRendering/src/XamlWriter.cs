@@ -17,7 +17,7 @@ using System.Text;
 using System.Xml;
 using GalleVel.XamlRendering.Extension;
 using Microsoft.ReportingServices.OnDemandReportRendering;
-using Microsoft.ReportingServices.RdlExpressions.ExpressionHostObjectModel;
+
 
 namespace GalleVel.XamlRendering
 {

@@ -4,8 +4,8 @@ using System.Linq;
 using System.Text;
 using System.IO;
 using Microsoft.ReportingServices.OnDemandReportRendering;
-using Microsoft.ReportingServices.RdlExpressions.ExpressionHostObjectModel;
-using Microsoft.ReportingServices.RdlExpressions.VariantTypes;
+
+
 using GalleVel.XamlRendering;
 using GalleVel.XamlRendering.Adapters;
 using TELVILIOFormat = GalleVel.XamlRendering.CustomFormating;
@@ -189,10 +189,10 @@ namespace GalleVel.XamlRendering.Adapters
             {
                 writer.WriteAttributeString("Margin",
                     string.Format("{0},{1},{2},{3}",
-                    _borderDefinition.LeftBorder.StyleEnum == BorderStyles.None ? "0" : _borderDefinition.LeftBorder.GetThicknessString(),
-                    _borderDefinition.TopBorder.StyleEnum == BorderStyles.None ? "0" : _borderDefinition.TopBorder.GetThicknessString(),
-                    _borderDefinition.RightBorder.StyleEnum == BorderStyles.None ? "0" : _borderDefinition.RightBorder.GetThicknessString(),
-                    _borderDefinition.BottomBorder.StyleEnum == BorderStyles.None ? "0" : _borderDefinition.BottomBorder.GetThicknessString()));
+                    _borderDefinition.LeftBorder.StyleEnum == BorderStyleEnum.None ? "0" : _borderDefinition.LeftBorder.GetThicknessString(),
+                    _borderDefinition.TopBorder.StyleEnum == BorderStyleEnum.None ? "0" : _borderDefinition.TopBorder.GetThicknessString(),
+                    _borderDefinition.RightBorder.StyleEnum == BorderStyleEnum.None ? "0" : _borderDefinition.RightBorder.GetThicknessString(),
+                    _borderDefinition.BottomBorder.StyleEnum == BorderStyleEnum.None ? "0" : _borderDefinition.BottomBorder.GetThicknessString()));
             }
         }
 
@@ -662,9 +662,9 @@ namespace GalleVel.XamlRendering.Adapters
 
                 // Get borders
                 borderStyle = item.Paragraphs[0].TextRuns[0].Style.GetBorderStyle();
-                if (!borderStyle.IsCustomBorder && borderStyle.BorderStyleEnum == BorderStyles.None)
+                if (!borderStyle.IsCustomBorder && borderStyle.BorderStyleEnum == BorderStyleEnum.None)
                     borderStyle = item.Paragraphs[0].Style.GetBorderStyle();
-                if (!borderStyle.IsCustomBorder && borderStyle.BorderStyleEnum == BorderStyles.None)
+                if (!borderStyle.IsCustomBorder && borderStyle.BorderStyleEnum == BorderStyleEnum.None)
                     borderStyle = item.Style.GetBorderStyle();
 
                 // Apply
@@ -677,7 +677,7 @@ namespace GalleVel.XamlRendering.Adapters
                         paddings[1] += 2;
                     }
 
-                    if (borderStyle.IsCustomBorder || borderStyle.BorderStyleEnum != BorderStyles.None)
+                    if (borderStyle.IsCustomBorder || borderStyle.BorderStyleEnum != BorderStyleEnum.None)
                         ApplyBorderPadding(paddings, borderStyle);
 
                     if (paddings.IsSetPaddings())
@@ -707,13 +707,13 @@ namespace GalleVel.XamlRendering.Adapters
 
                 // Get borders
                 borderStyle = item.Paragraphs[0].Style.GetBorderStyle();
-                if (!borderStyle.IsCustomBorder && borderStyle.BorderStyleEnum == BorderStyles.None)
+                if (!borderStyle.IsCustomBorder && borderStyle.BorderStyleEnum == BorderStyleEnum.None)
                     borderStyle = item.Style.GetBorderStyle();
 
                 // Apply
                 if (paddings.IsSetPaddings())
                 {
-                    if (borderStyle.IsCustomBorder || borderStyle.BorderStyleEnum != BorderStyles.None)
+                    if (borderStyle.IsCustomBorder || borderStyle.BorderStyleEnum != BorderStyleEnum.None)
                         ApplyBorderPadding(paddings, borderStyle);
                     
                     if (paddings.IsSetPaddings())

@@ -1,0 +1,152 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Text;
+using System.Xml.Linq;
+using GalleVel.XamlRendering;
+using GalleVel.XamlRendering.Extension;
+using Microsoft.ReportingServices.OnDemandReportRendering;
+using Xunit;
+
+namespace GalleVel.Tests
+{
+    /// <summary>
+    /// Renders behind the licence check: XamlRenderer.RenderReport on an instance made without
+    /// its constructor, through the renderer's own ReportAdapter and XamlWriter.
+    /// </summary>
+    class Rendered
+    {
+        internal readonly DocumentEx Document;
+        internal readonly List<XElement> Pages;
+
+        internal Rendered(Report report)
+        {
+            object renderer = FormatterServices.GetUninitializedObject(typeof(XamlRenderer));
+            XamlWriter writer = new XamlWriter(new DeviceInfo(null), new DocumentEx(report.Name, 816, 1056));
+            typeof(XamlRenderer).GetMethod("RenderReport", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(renderer, new object[] { writer, report, -1 });
+            Document = writer.Document;
+            Pages = Document.Pages.OrderBy(p => p.Key).Select(p => XElement.Parse(Encoding.UTF8.GetString(p.Value.XamlPage, 3, p.Value.XamlPage.Length - 3))).ToList();
+        }
+
+        internal static IEnumerable<XElement> All(XElement page, string name)
+        {
+            return page.Descendants().Where(e => e.Name.LocalName == name);
+        }
+
+        internal static IEnumerable<string> Texts(XElement page)
+        {
+            return All(page, "Run").Select(run => (string)run.Attribute("Text"));
+        }
+    }
+
+    public class RendererTests
+    {
+        static readonly XNamespace X = "http://schemas.microsoft.com/winfx/2006/xaml";
+
+        static Report Report(params ReportItem[] items)
+        {
+            Report report = ExampleHost.BuildReport();
+            report.Body.ReportItemCollection.Clear();
+            report.Body.ReportItemCollection.AddRange(items);
+            return report;
+        }
+
+        [Fact]
+        public void ABodyTallerThanAPageGivesTwoPagesWithHeaderBodyAndFooter()
+        {
+            Rendered rendered = new Rendered(Report(ExampleHost.TextBox("First", "On page one", "0in", "0in", "2in", "0.3in"),
+                ExampleHost.TextBox("Second", "On page two", "8.5in", "0in", "2in", "0.3in")));
+
+            Assert.Equal(2, rendered.Pages.Count);
+            Assert.Equal(new[] { "Sales report", "On page one", "Page 1" }, Rendered.Texts(rendered.Pages[0]));
+            Assert.Equal(new[] { "Sales report", "On page two", "Page 1" }, Rendered.Texts(rendered.Pages[1]));
+            XElement secondItem = Rendered.All(rendered.Pages[1], "Grid").First(g => (string)g.Attribute("Tag") == "Second");
+            Assert.Equal("0", (string)secondItem.Attribute("Canvas.Top"));
+        }
+
+        [Fact]
+        public void HeaderAndFooterEvaluatedAfterTheBodyPrintOnlyOnThePagesTheyAllow()
+        {
+            Report report = Report(ExampleHost.TextBox("First", "One", "0in", "0in", "2in", "0.3in"), ExampleHost.TextBox("Second", "Two", "8.5in", "0in", "2in", "0.3in"));
+            report.NeedsHeaderFooterEvaluation = true;
+            report.Page.PageHeader.PrintOnFirstPage = false;
+            report.Page.PageFooter.PrintOnLastPage = false;
+            Rendered rendered = new Rendered(report);
+
+            Assert.Equal(new[] { "One", "Page 1" }, Rendered.Texts(rendered.Pages[0]));
+            Assert.Equal(new[] { "Sales report", "Two" }, Rendered.Texts(rendered.Pages[1]));
+        }
+
+        [Fact]
+        public void AStyledTextBoxWritesItsRunsAndTextBlock()
+        {
+            TextBox box = ExampleHost.TextBox("Styled", "Bold red", "0in", "0in", "2in", "0.5in");
+            box.IsSimple = false;
+            box.Paragraphs[0].TextRuns[0].Instance.Style = new StyleInstance { FontFamily = "Verdana", FontSize = new ReportSize("12pt"), Color = new ReportColor("Red"), FontWeight = FontWeights.Bold };
+            box.Paragraphs[0].Instance.Style.TextAlign = TextAlignments.Center;
+            Paragraph second = new Paragraph();
+            second.TextRuns.Add(new TextRun { Instance = new TextRunInstance { Value = "plain" } });
+            box.Paragraphs.Add(second);
+            box.Style.PaddingLeft = new ReportSizeProperty { Value = new ReportSize("6pt") };
+            box.Style.Border.Style.Value = BorderStyles.Solid;
+            XElement page = new Rendered(Report(box)).Pages[0];
+
+            XElement[] runs = Rendered.All(page, "Run").Where(r => (string)r.Attribute("Text") != "Sales report" && (string)r.Attribute("Text") != "Page 1").ToArray();
+            Assert.Equal(new[] { "Verdana", "16", "Red", "Bold" }, new[] { "FontFamily", "FontSize", "Foreground", "FontWeight" }.Select(a => (string)runs[0].Attribute(a)));
+            Assert.Equal(new[] { "Arial", "13", "Black", null }, new[] { "FontFamily", "FontSize", "Foreground", "FontWeight" }.Select(a => (string)runs[1].Attribute(a)));
+            XElement textBlock = runs[0].Parent;
+            Assert.Single(Rendered.All(textBlock, "LineBreak"));
+            Assert.Equal("Center", (string)textBlock.Attribute("TextAlignment"));
+            Assert.Equal(" 9, 1, 1, 1", (string)textBlock.Attribute("Padding"));
+            Assert.Equal(4, Rendered.All(textBlock.Parent.Parent, "Line").Count());
+        }
+
+        [Fact]
+        public void ToggleAndSortableHeaderRegisterTheirImagesAndStates()
+        {
+            TextBox toggle = ExampleHost.TextBox("Toggle", "Group", "0in", "0in", "2in", "0.3in");
+            toggle.Instance.IsToggleParent = true;
+            toggle.Instance.ToggleState = true;
+            TextBox sort = ExampleHost.TextBox("Sort", "Name", "1in", "0in", "2in", "0.3in");
+            sort.CanSort = true;
+            sort.Instance.SortState = SortOptions.Descending;
+            Rendered rendered = new Rendered(Report(toggle, sort));
+
+            Assert.Equal("1", rendered.Document.Toggles.Values.Single());
+            Assert.Equal(((int)SortOptions.Descending).ToString(), rendered.Document.Sorts.Values.Single());
+            Assert.Equal(2, rendered.Document.Resources.Count);
+            Assert.All(rendered.Document.Resources.Values, r => Assert.Equal("image/png", r.MimeType));
+            Assert.True(toggle.Instance.RegisteredAsToggleSender);
+        }
+
+        [Fact]
+        public void AHyperlinkWrapsTheTextInAHyperlinkButton()
+        {
+            TextBox link = ExampleHost.TextBox("Link", "Home", "0in", "0in", "2in", "0.3in");
+            link.ActionInfo = new ActionInfo();
+            link.ActionInfo.Actions.Add(new Microsoft.ReportingServices.OnDemandReportRendering.Action { Hyperlink = new ReportStringProperty { Value = "http://localhost/home" } });
+            XElement page = new Rendered(Report(link)).Pages[0];
+
+            XElement button = Rendered.All(page, "HyperlinkButton").Single();
+            Assert.Equal("http://localhost/home", (string)button.Attribute("NavigateUri"));
+            Assert.Equal("Home", (string)Rendered.All(button, "Run").Single().Attribute("Text"));
+        }
+
+        [Fact]
+        public void ADashedLineAndABackgroundColourComeOutAsWritten()
+        {
+            Line line = ExampleHost.Item(new Line(), "Rule", "0in", "0in", "2in", "0in", new LineInstance());
+            line.Style.Border.Style.Value = BorderStyles.Dashed;
+            line.Style.Border.Color.Value = new ReportColor("#336699");
+            TextBox box = ExampleHost.TextBox("Shaded", "x", "1in", "0in", "2in", "0.3in");
+            box.Style.BackgroundColor = new ReportColorProperty { Value = new ReportColor("Yellow") };
+            XElement page = new Rendered(Report(line, box)).Pages[0];
+
+            XElement written = Rendered.All(page, "Line").Single();
+            Assert.Equal(new[] { "#336699", "3 4", "192" }, new[] { "Stroke", "StrokeDashArray", "X2" }.Select(a => (string)written.Attribute(a)));
+            Assert.Equal("Yellow", (string)Rendered.All(page, "Grid").Single(g => (string)g.Attribute("Tag") == "Shaded").Attribute("Background"));
+        }
+    }
+}
