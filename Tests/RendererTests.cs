@@ -148,5 +148,126 @@ namespace GalleVel.Tests
             Assert.Equal(new[] { "#336699", "3 4", "192" }, new[] { "Stroke", "StrokeDashArray", "X2" }.Select(a => (string)written.Attribute(a)));
             Assert.Equal("Yellow", (string)Rendered.All(page, "Grid").Single(g => (string)g.Attribute("Tag") == "Shaded").Attribute("Background"));
         }
+    
+        [Fact]
+        public void ARectangleWritesItsChildrenInsideIt()
+        {
+            XElement page = new Rendered(ExampleHost.BuildReport()).Pages[0];
+            XElement panel = Rendered.All(page, "Grid").Single(g => (string)g.Attribute("Tag") == "Panel");
+            Assert.Equal(new[] { "Inside the panel" }, Rendered.Texts(panel));
+        }
+
+        [Fact]
+        public void AnImageAndAChartRegisterTheirBytesUnderTheImageElementsName()
+        {
+            byte[] png = ExampleHost.Png();
+            Rendered rendered = new Rendered(Report(
+                ExampleHost.Item(new Image { Sizing = Image.Sizings.AutoSize }, "Logo", "0in", "0in", "1in", "1in", new ImageInstance { ImageData = png, MIMEType = "image/png" }),
+                ExampleHost.Item(new Chart(), "Chart", "2in", "0in", "2in", "1in", new ChartInstance { ImageData = png })));
+
+            XElement[] images = Rendered.All(rendered.Pages[0], "Image").ToArray();
+            Assert.Equal(2, images.Length);
+            Assert.Equal(new[] { "4", "4", "None" }, new[] { "Width", "Height", "Stretch" }.Select(a => (string)images[0].Attribute(a)));
+            Assert.Equal(new[] { "192", "96", "Fill" }, new[] { "Width", "Height", "Stretch" }.Select(a => (string)images[1].Attribute(a)));
+            foreach (XElement image in images)
+                Assert.Equal(png, rendered.Document.Resources.Single(r => "i" + r.Key.Replace("-", "") == (string)image.Attribute(X + "Name")).Value.ResourceData);
+        }
+
+        [Fact]
+        public void ASubReportRendersItsOwnBodyOrItsErrorBox()
+        {
+            Report inner = Report(ExampleHost.TextBox("Inner", "From the sub-report", "0in", "0in", "2in", "0.3in"));
+            SubReport withReport = ExampleHost.Item(new SubReport { Report = inner }, "Sub", "0in", "0in", "3in", "1in", new SubReportInstance());
+            SubReport failed = ExampleHost.Item(new SubReport { ReportName = "Missing" }, "Failed", "2in", "0in", "3in", "1in", new SubReportInstance { ProcessedWithError = true, ErrorCode = 7 });
+            XElement page = new Rendered(Report(withReport, failed)).Pages[0];
+
+            Assert.Contains("From the sub-report", Rendered.Texts(page));
+            XElement error = Rendered.All(page, "Border").Single(b => (string)b.Attribute("Background") == "Red");
+            Assert.Equal("Error: 7 for Report Name:Missing", (string)error.Elements().Single().Attribute("Text"));
+        }
+
+        static Tablix Table(int instances)
+        {
+            TextBox name = ExampleHost.TextBox("Name", "", "0in", "0in", "1.5in", "0.25in");
+            TextBox amount = ExampleHost.TextBox("Amount", "", "0in", "0in", "1.5in", "0.25in");
+            Tablix table = ExampleHost.Table("Table", "0in", new[] { "Name", "Amount" }, new[] { name, amount });
+            table.NoRowsMessage = new ReportStringProperty { Value = "Nothing sold" };
+            ((TablixDynamicMemberInstance)table.RowHierarchy.MemberCollection[1].Instance).Instances =
+                Enumerable.Range(1, instances).Select(i => new Dictionary<TextBox, string> { { name, "Row" + i }, { amount, (i * 10).ToString() } }).ToList();
+            return table;
+        }
+
+        static XElement TableGrid(XElement page)
+        {
+            return Rendered.All(page, "Grid").Single(g => (string)g.Attribute("Tag") == "Table");
+        }
+
+        [Fact]
+        public void ATableWritesItsHeaderAndARowPerDetailInstance()
+        {
+            XElement grid = TableGrid(new Rendered(Report(Table(3))).Pages[0]);
+
+            Assert.Equal(4, Rendered.All(grid, "RowDefinition").Count());
+            Assert.Equal(new[] { "Name", "Amount", "Row1", "10", "Row2", "20", "Row3", "30" }, Rendered.Texts(grid));
+            Assert.Equal("3", (string)Rendered.All(grid, "Grid").Last(g => g.Attribute("Grid.Row") != null).Attribute("Grid.Row"));
+        }
+
+        [Fact]
+        public void AMatrixWritesAColumnPerColumnGroupInstance()
+        {
+            TextBox header = ExampleHost.TextBox("Year", "", "0in", "0in", "1in", "0.25in");
+            TextBox value = ExampleHost.TextBox("Value", "", "0in", "0in", "1in", "0.25in");
+            Tablix matrix = ExampleHost.Table("Table", "0in", new[] { "unused" }, new[] { value });
+            matrix.Body.RowCollection.RemoveAt(0);
+            matrix.RowHierarchy.MemberCollection.RemoveAt(1);
+            matrix.ColumnHierarchy.MemberCollection[0] = new TablixMember
+            {
+                TablixHeader = new TablixHeader { Size = new ReportSize("0.25in"), CellContents = new CellContents { ReportItem = header } },
+                Instance = new TablixDynamicMemberInstance
+                {
+                    Instances = new List<Dictionary<TextBox, string>>
+                    {
+                        new Dictionary<TextBox, string> { { header, "2025" }, { value, "5" } },
+                        new Dictionary<TextBox, string> { { header, "2026" }, { value, "8" } },
+                    }
+                }
+            };
+            XElement grid = TableGrid(new Rendered(Report(matrix)).Pages[0]);
+
+            Assert.Equal(2, Rendered.All(grid, "ColumnDefinition").Count());
+            Assert.Equal(new[] { "2025", "2026", "5", "8" }, Rendered.Texts(grid));
+        }
+
+        [Fact]
+        public void ATableTooLongForOnePageContinuesOnTheNext()
+        {
+            Rendered rendered = new Rendered(Report(Table(40)));
+
+            Assert.Equal(2, rendered.Pages.Count);
+            string[] first = Rendered.Texts(TableGrid(rendered.Pages[0])).ToArray(), second = Rendered.Texts(TableGrid(rendered.Pages[1])).ToArray();
+            Assert.Equal(new[] { "Name", "Amount", "Row1" }, first.Take(3));
+            Assert.Equal("Row" + (first.Length / 2), second.First());
+            Assert.Equal("400", second.Last());
+            Assert.Equal(2 + 2 * 40, first.Length + second.Length);
+        }
+
+        [Fact]
+        public void AnEmptyTableWritesItsNoRowsMessage()
+        {
+            XElement grid = TableGrid(new Rendered(Report(Table(0))).Pages[0]);
+            Assert.Equal("Nothing sold", Rendered.All(grid, "TextBlock").Single().Value);
+        }
+
+        [Fact]
+        public void ACellSpanningTwoColumnsWritesItsColumnSpan()
+        {
+            Tablix table = Table(1);
+            table.Body.RowCollection[0].Cells[0].CellContents.ColSpan = 2;
+            table.Body.RowCollection[0].Cells[1].CellContents = null;
+            XElement grid = TableGrid(new Rendered(Report(table)).Pages[0]);
+
+            Assert.Equal("2", (string)Rendered.All(grid, "Grid").First(g => (string)g.Attribute("Tag") == "TableHeader0").Attribute("Grid.ColumnSpan"));
+            Assert.Equal(new[] { "Name", "Row1", "10" }, Rendered.Texts(grid));
+        }
     }
 }
