@@ -31,7 +31,7 @@ namespace Microsoft.ReportingServices.OnDemandReportRendering
     public enum SortOptions { None, Ascending, Descending }
     public enum StyleAttributeNames
     {
-        BackgroundColor, BackgroundImage, Color, FontStyle, FontFamily, FontSize, FontWeight, Format, TextDecoration,
+        BackgroundColor, Color, FontStyle, FontFamily, FontSize, FontWeight, Format, TextDecoration,
         TextAlign, VerticalAlign, PaddingLeft, PaddingRight, PaddingTop, PaddingBottom, LineHeight, Direction, WritingMode,
         Language, UnicodeBiDi, Calendar, NumeralLanguage, NumeralVariant
     }
@@ -171,7 +171,6 @@ namespace Microsoft.ReportingServices.OnDemandReportRendering
         public object this[StyleAttributeNames name] { get { return GetType().GetProperty(name.ToString()).GetValue(this, null); } }
 
         public ReportColor BackgroundColor { get; set; }
-        public object BackgroundImage { get { return null; } }
         public ReportColor Color { get; set; }
         public FontStyles? FontStyle { get; set; }
         public string FontFamily { get; set; }
@@ -208,7 +207,10 @@ namespace Microsoft.ReportingServices.OnDemandReportRendering
         public int PageNumber { get; private set; }
         public int TotalPages { get; private set; }
 
-        public string GetStreamUrl(bool useSessionId, string streamName) { return "?rs:Format=XAML&rs:ImageID=" + streamName; }
+        /// <summary>Where the server serves the report's streams; the host sets it.</summary>
+        public string StreamUrl { get; set; } = "";
+
+        public string GetStreamUrl(bool useSessionId, string streamName) { return StreamUrl + streamName; }
 
         public void SetPage(int pageNumber, int totalPages)
         {
