@@ -60,7 +60,7 @@ namespace GalleVel.XamlRendering.Adapters
             writer.WriteStartElement("Canvas");
             if (parent is Body || parent is PageSection)
                 context.CellInfo.WriteGridAttributes(writer, 0);
-            writer.WriteAttributeString("Width", XamlWriter.SizeToString(context.PageInfo.Width));
+            writer.WriteAttributeString("Width", XamlWriter.SizeToString(parent is ReportItem ? ((ReportItem)parent).Width : context.PageInfo.Width));
             writer.WriteAttributeString("Height", ((int)XamlWriter.MillimetersToPixels(usedHeight)).ToString());
 
             foreach (ReportItem item in onPage)
@@ -68,9 +68,11 @@ namespace GalleVel.XamlRendering.Adapters
                 IAdapter adapter = GetAdapter(writer, item);
                 if (adapter.CanWrite(context))
                 {
-                    CellInfo cell = new CellInfo(-1, -1, 1, 1, (int)XamlWriter.MillimetersToPixels(Millimeters(item.Top) - offset),
-                        (int)XamlWriter.MillimetersToPixels(Millimeters(item.Left)), item.ZIndex, true);
-                    adapter.Write(writer, new Context(context, cell), false);
+                    double top = Millimeters(item.Top) - offset;
+                    CellInfo cell = new CellInfo(-1, -1, 1, 1, (int)XamlWriter.MillimetersToPixels(top), (int)XamlWriter.MillimetersToPixels(Millimeters(item.Left)), item.ZIndex, true);
+                    // The item has the page below its top.
+                    PageInfo below = new PageInfo(context.PageInfo, ReportSize.FromMillimeters(Math.Max(0, freeHeight - top)), context.PageInfo.Width, context.PageInfo.AllowBreakPage);
+                    adapter.Write(writer, new Context(new Context(context, below), cell), false);
                 }
                 if (!adapter.CanWrite(context))
                     pending.Remove(item);
