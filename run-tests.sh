@@ -4,4 +4,5 @@ set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all MONO_REGISTRY_PATH="$(mktemp -d)"
 dotnet build Tests/GalleVel.Tests.csproj -nologo -v quiet
-xvfb-run -a mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" Tests/bin/Debug/GalleVel.Tests.dll "$@"
+packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
+xvfb-run -a mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" Tests/bin/Debug/GalleVel.Tests.dll "$@"
