@@ -113,7 +113,7 @@ namespace GalleVel.XamlRendering
     {
         internal BorderStyle(Style style)
         {
-            BorderWidth = style.Border.Width == null || style.Border.Width.Value == null ? 1 : XamlWriter.ToRoundPixels(style.Border.Width.Value);
+            BorderWidth = XamlWriter.ToRoundPixels(style.GetBorderWidth());
             BorderColor = style.GetBorderColor();
             BorderStyleEnum = style.Border.Style == null ? BorderStyleEnum.None : StyleExtensions.GetBorderStyleEnum(style.Border.Style.Value.ToString());
             IsCustomBorder = IsSet(style.LeftBorder) || IsSet(style.TopBorder) || IsSet(style.RightBorder) || IsSet(style.BottomBorder);

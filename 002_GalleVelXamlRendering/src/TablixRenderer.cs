@@ -70,7 +70,8 @@ namespace GalleVel.XamlRendering
             }
 
             // The rows that fit the page, and at least one.
-            double free = context.PageInfo.FreeHeight.ToMillimeters() - Enumerable.Range(0, columnHeaderLevels).Sum(level => HeaderSize(tablix.ColumnHierarchy.MemberCollection, level));
+            double headerHeight = Enumerable.Range(0, columnHeaderLevels).Sum(level => HeaderSize(tablix.ColumnHierarchy.MemberCollection, level));
+            double free = context.PageInfo.FreeHeight.ToMillimeters() - headerHeight;
             int firstRow = nextRow;
             double used = 0;
             while (nextRow < rows.Count)
@@ -103,8 +104,7 @@ namespace GalleVel.XamlRendering
             }
             writer.WriteEndElement();
 
-            context.PageInfo.FreeHeight = ReportSize.FromMillimeters(System.Math.Max(0, context.PageInfo.FreeHeight.ToMillimeters() - used
-                - Enumerable.Range(0, columnHeaderLevels).Sum(level => HeaderSize(tablix.ColumnHierarchy.MemberCollection, level))));
+            context.PageInfo.FreeHeight = ReportSize.FromMillimeters(System.Math.Max(0, free - used));
         }
 
         private List<Entry> Expand(List<TablixMember> members, List<KeyValuePair<TablixMember, int>> path, ref int leaf)

@@ -15,6 +15,7 @@ namespace GalleVel.XamlRendering.Adapters
     internal class ReportItemCollectionAdapter
     {
         object parent;
+        List<ReportItem> sorted;
         List<ReportItem> pending;
         Dictionary<ReportItem, IAdapter> adapters = new Dictionary<ReportItem, IAdapter>();
         double offset = 0;
@@ -23,7 +24,8 @@ namespace GalleVel.XamlRendering.Adapters
         {
             this.parent = parent;
             this.Items = items;
-            this.pending = items.OrderBy(item => Millimeters(item.Top)).ToList();
+            this.sorted = items.OrderBy(item => Millimeters(item.Top)).ToList();
+            this.pending = new List<ReportItem>(sorted);
         }
 
         internal ReportItemCollection Items { get; private set; }
@@ -38,7 +40,7 @@ namespace GalleVel.XamlRendering.Adapters
             // A page section prints all its items on every page.
             if (parent is PageSection)
             {
-                pending = Items.OrderBy(item => Millimeters(item.Top)).ToList();
+                pending = new List<ReportItem>(sorted);
                 adapters.Clear();
             }
             double freeHeight = context.PageInfo.FreeHeight.ToMillimeters();
