@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
 using System.Text;
+using System.Threading;
 using System.Xml.Linq;
 using GalleVel.XamlRendering;
 using GalleVel.XamlRendering.Extension;
@@ -27,7 +29,12 @@ namespace GalleVel.Tests
             XamlWriter writer = new XamlWriter(new DeviceInfo(null), new DocumentEx(report.Name, 816, 1056));
             typeof(XamlRenderer).GetMethod("RenderReport", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(renderer, new object[] { writer, report, -1 });
             Document = writer.Document;
-            Pages = Document.Pages.OrderBy(p => p.Key).Select(p => XElement.Parse(Encoding.UTF8.GetString(p.Value.XamlPage, 3, p.Value.XamlPage.Length - 3))).ToList();
+            Pages = Document.Pages.OrderBy(p => p.Key).Select(p => Page(p.Value)).ToList();
+        }
+
+        internal static XElement Page(PageInfoEx page)
+        {
+            return XElement.Parse(Encoding.UTF8.GetString(page.XamlPage, 3, page.XamlPage.Length - 3));
         }
 
         internal static IEnumerable<XElement> All(XElement page, string name)
@@ -67,16 +74,33 @@ namespace GalleVel.Tests
         }
 
         [Fact]
-        public void HeaderAndFooterEvaluatedAfterTheBodyPrintOnlyOnThePagesTheyAllow()
+        public void HeaderAndFooterPrintOnlyOnThePagesTheyAllow()
         {
             Report report = Report(ExampleHost.TextBox("First", "One", "0in", "0in", "2in", "0.3in"), ExampleHost.TextBox("Second", "Two", "8.5in", "0in", "2in", "0.3in"));
-            report.NeedsHeaderFooterEvaluation = true;
             report.Page.PageHeader.PrintOnFirstPage = false;
             report.Page.PageFooter.PrintOnLastPage = false;
             Rendered rendered = new Rendered(report);
 
             Assert.Equal(new[] { "One", "Page 1" }, Rendered.Texts(rendered.Pages[0]));
             Assert.Equal(new[] { "Sales report", "Two" }, Rendered.Texts(rendered.Pages[1]));
+        }
+
+        [Fact]
+        public void APageSectionIsAsTallAsItsVisibleItems()
+        {
+            TextBox shown = ExampleHost.TextBox("Shown", "Title", "0in", "0in", "2in", "0.3in");
+            shown.Visibility = new Visibility();
+            shown.Instance.Visibility = new VisibilityInstance();
+            TextBox hidden = ExampleHost.TextBox("Hidden", "Draft", "0in", "0in", "2in", "0.45in");
+            hidden.Visibility = new Visibility();
+            hidden.Instance.Visibility = new VisibilityInstance { CurrentlyHidden = true };
+            Report report = Report(ExampleHost.TextBox("Body", "x", "0in", "0in", "1in", "0.3in"));
+            report.Page.PageHeader = ExampleHost.Section(shown, hidden);
+            XElement page = new Rendered(report).Pages[0];
+
+            XElement main = Rendered.All(page, "Grid").Single(g => ((string)g.Attribute(X + "Name") ?? "").StartsWith("MainReport"));
+            Assert.Equal("28", (string)main.Elements().Single(e => e.Name.LocalName == "Grid.RowDefinitions").Elements().First().Attribute("MinHeight"));
+            Assert.Equal(new[] { "Title", "x", "Page 1" }, Rendered.Texts(page));
         }
 
         [Fact]
@@ -103,6 +127,89 @@ namespace GalleVel.Tests
             Assert.Equal(4, Rendered.All(textBlock.Parent.Parent, "Line").Count());
         }
 
+        static XElement TextBlock(XElement page, string name)
+        {
+            return Rendered.All(Rendered.All(page, "Grid").First(g => (string)g.Attribute("Tag") == name), "TextBlock").Single();
+        }
+
+        [Fact]
+        public void WhatARunOrABorderSideLeavesUnsetComesFromTheParagraphOrTheTextBox()
+        {
+            TextBox run = ExampleHost.TextBox("Run", "a", "0in", "0in", "2in", "0.3in");
+            run.Paragraphs[0].TextRuns[0].Style.VerticalAlign = new ReportEnumProperty<VerticalAlignments> { Value = VerticalAlignments.Bottom };
+            run.Style.VerticalAlign = new ReportEnumProperty<VerticalAlignments> { Value = VerticalAlignments.Top };
+            TextBox own = ExampleHost.TextBox("Own", "b", "0.5in", "0in", "2in", "0.3in");
+            own.Style.VerticalAlign = new ReportEnumProperty<VerticalAlignments> { Value = VerticalAlignments.Top };
+            TextBox two = ExampleHost.TextBox("Two", "c", "1in", "0in", "2in", "0.5in");
+            two.Paragraphs.Add(new Paragraph { TextRuns = { new TextRun { Instance = new TextRunInstance { Value = "d" } } } });
+            two.Style.VerticalAlign = new ReportEnumProperty<VerticalAlignments> { Value = VerticalAlignments.Middle };
+            TextBox sides = ExampleHost.TextBox("Sides", "e", "1.5in", "0in", "2in", "0.3in");
+            sides.Style.LeftBorder = new Border { Style = new ReportEnumProperty<BorderStyles> { Value = BorderStyles.Solid } };
+            sides.Style.TopBorder = null;
+            XElement page = new Rendered(Report(run, own, two, sides)).Pages[0];
+
+            Assert.Equal(new[] { "Bottom", "Top", "Center" }, new[] { "Run", "Own", "Two" }.Select(name => (string)TextBlock(page, name).Attribute("VerticalAlignment")));
+            Assert.Empty(Rendered.All(page, "Error"));
+            Assert.Single(Rendered.All(Rendered.All(page, "Grid").First(g => (string)g.Attribute("Tag") == "Sides"), "Line"));
+        }
+
+        [Fact]
+        public void ATextBoxThatFailsWritesItsErrorInItsOwnPlace()
+        {
+            TextBox broken = ExampleHost.TextBox("Broken", "x", "0in", "0in", "2in", "0.3in");
+            broken.Instance = null;
+            XElement page = new Rendered(Report(broken, ExampleHost.TextBox("After", "Still here", "0.5in", "0in", "2in", "0.3in"))).Pages[0];
+
+            XElement body = Rendered.All(page, "Grid").Single(g => (string)g.Attribute("Tag") == "After").Parent;
+            Assert.Equal("Canvas", body.Name.LocalName);
+            Assert.Single(body.Elements(), e => e.Name.LocalName == "Error");
+            Assert.Equal(new[] { "Sales report", "Still here", "Page 1" }, Rendered.Texts(page));
+        }
+
+        [Fact]
+        public void ATextBoxWrittenWithoutAContextWritesItsText()
+        {
+            TextBox box = ExampleHost.TextBox("Loose", "Alone", "0in", "0in", "2in", "0.3in");
+            box.CanShrink = true;
+            box.CanGrow = false;
+            XamlWriter writer = new XamlWriter(new DeviceInfo(null), new DocumentEx("Loose", 816, 1056));
+            writer.WriteStartPage(ExampleHost.BuildReport());
+            writer.CreateReportItemAdapter(box).Write(writer, null, false);
+            writer.WriteEndPage(0);
+            XElement page = Rendered.Page(writer.Document.Pages[0]);
+
+            Assert.Empty(Rendered.All(page, "Error"));
+            Assert.Equal(new[] { "Alone" }, Rendered.Texts(page));
+        }
+
+        [Fact]
+        public void UnderACultureWithADecimalCommaNumbersStayInvariantAndLinksNameTheLanguage()
+        {
+            TextBox link = ExampleHost.TextBox("Link", "Report", "0in", "0in", "1.1in", "0.3in");
+            link.ActionInfo = new ActionInfo();
+            link.ActionInfo.Actions.Add(new Microsoft.ReportingServices.OnDemandReportRendering.Action { Hyperlink = new ReportStringProperty { Value = "http://localhost/report?rs:ParameterLanguage=" } });
+            link.Style.BackgroundImage = new BackgroundImage { Instance = new BackgroundImageInstance { ImageData = ExampleHost.Png(), MIMEType = "image/png" } };
+            Line line = ExampleHost.Item(new Line(), "Rule", "1in", "0in", "2in", "0in", new LineInstance());
+            line.Style.Border.Style.Value = BorderStyles.Solid;
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture, uiCulture = Thread.CurrentThread.CurrentUICulture;
+            Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = new CultureInfo("de-DE");
+            XElement page;
+            try
+            {
+                page = new Rendered(Report(link, line)).Pages[0];
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+                Thread.CurrentThread.CurrentUICulture = uiCulture;
+            }
+
+            Assert.EndsWith("ParameterLanguage=1031", (string)Rendered.All(page, "HyperlinkButton").Single().Attribute("NavigateUri"));
+            XElement background = Rendered.All(page, "Canvas").Single(c => (string)c.Attribute("Tag") == "BackgroundImage");
+            Assert.Equal(105.6, double.Parse((string)background.Attribute("Width"), CultureInfo.InvariantCulture), 3);
+            Assert.Equal(4 / 3.0, double.Parse((string)Rendered.All(page, "Line").Single().Attribute("StrokeThickness"), CultureInfo.InvariantCulture), 3);
+        }
+
         [Fact]
         public void ToggleAndSortableHeaderRegisterTheirImagesAndStates()
         {
@@ -127,10 +234,12 @@ namespace GalleVel.Tests
             TextBox link = ExampleHost.TextBox("Link", "Home", "0in", "0in", "2in", "0.3in");
             link.ActionInfo = new ActionInfo();
             link.ActionInfo.Actions.Add(new Microsoft.ReportingServices.OnDemandReportRendering.Action { Hyperlink = new ReportStringProperty { Value = "http://localhost/home" } });
+            link.Paragraphs[0].TextRuns[0].Style.VerticalAlign = new ReportEnumProperty<VerticalAlignments> { Value = VerticalAlignments.Middle };
             XElement page = new Rendered(Report(link)).Pages[0];
 
             XElement button = Rendered.All(page, "HyperlinkButton").Single();
             Assert.Equal("http://localhost/home", (string)button.Attribute("NavigateUri"));
+            Assert.Equal("Center", (string)button.Attribute("VerticalAlignment"));
             Assert.Equal("Home", (string)Rendered.All(button, "Run").Single().Attribute("Text"));
         }
 

@@ -84,7 +84,7 @@ namespace GalleVel.XamlRendering
 
         internal string GetThicknessString()
         {
-            return (_width == 1 ? 0.5 : _width / 2).ToString(CultureInfo.InvariantCulture);
+            return (_width == 1 ? 0.5 : _width / 2.0).ToString(CultureInfo.InvariantCulture);
         }
 
         internal string GetIncreasedThicknessString()
@@ -128,7 +128,7 @@ namespace GalleVel.XamlRendering
             switch (sideEnum)
             {
                 case BorderSideEnum.Default:                
-                    ReportSizeProperty sizeProp = elementStyle.Border.Width;
+                    ReportSizeProperty sizeProp = elementStyle.Border == null ? null : elementStyle.Border.Width;
                     BorderWidth = (sizeProp == null || sizeProp.Value == null) ? borderStyle.BorderWidth : XamlWriter.ToRoundPixels(sizeProp.Value);                    
                     if (elementStyle.Border == null || elementStyle.Border.Color == null)                    
                         BorderColor = borderStyle.BorderColor;
@@ -146,7 +146,7 @@ namespace GalleVel.XamlRendering
                     }
                     break;
                 case BorderSideEnum.Bottom:
-                    sizeProp = elementStyle.BottomBorder.Width;
+                    sizeProp = elementStyle.BottomBorder == null ? null : elementStyle.BottomBorder.Width;
                     BorderWidth = (sizeProp == null || sizeProp.Value == null) ? borderStyle.BorderWidth : XamlWriter.ToRoundPixels(sizeProp.Value);
                     if (elementStyle.BottomBorder == null || elementStyle.BottomBorder.Color == null)
                         BorderColor = borderStyle.BorderColor;
@@ -164,7 +164,7 @@ namespace GalleVel.XamlRendering
                     }
                     break;
                 case BorderSideEnum.Left:
-                    sizeProp = elementStyle.LeftBorder.Width;
+                    sizeProp = elementStyle.LeftBorder == null ? null : elementStyle.LeftBorder.Width;
                     BorderWidth = (sizeProp == null || sizeProp.Value == null) ? borderStyle.BorderWidth : XamlWriter.ToRoundPixels(sizeProp.Value);
                     if (elementStyle.LeftBorder == null || elementStyle.LeftBorder.Color == null)
                         BorderColor = borderStyle.BorderColor;
@@ -182,7 +182,7 @@ namespace GalleVel.XamlRendering
                     }
                     break;
                 case BorderSideEnum.Right:
-                    sizeProp = elementStyle.RightBorder.Width;
+                    sizeProp = elementStyle.RightBorder == null ? null : elementStyle.RightBorder.Width;
                     BorderWidth = (sizeProp == null || sizeProp.Value == null) ? borderStyle.BorderWidth : XamlWriter.ToRoundPixels(sizeProp.Value);
                     if (elementStyle.RightBorder == null || elementStyle.RightBorder.Color == null)
                         BorderColor = borderStyle.BorderColor;
@@ -200,7 +200,7 @@ namespace GalleVel.XamlRendering
                     }
     				break;
                 case BorderSideEnum.Top:
-                    sizeProp = elementStyle.TopBorder.Width;
+                    sizeProp = elementStyle.TopBorder == null ? null : elementStyle.TopBorder.Width;
                     BorderWidth = (sizeProp == null || sizeProp.Value == null) ? borderStyle.BorderWidth : XamlWriter.ToRoundPixels(sizeProp.Value);
                     if (elementStyle.TopBorder == null || elementStyle.TopBorder.Color == null)
                         BorderColor = borderStyle.BorderColor;

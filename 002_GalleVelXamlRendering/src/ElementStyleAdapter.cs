@@ -21,9 +21,10 @@ namespace GalleVel.XamlRendering
         /// <returns>Style adapter for the element.</returns>
         internal static ElementStyleAdapter CreateStyle(string elementName)
         {
-            // Names are compared after upper-casing, so "TextRun" and "textrun" both select the
-            // text run helper; a null name throws here before any case is tried.
-            switch (elementName.ToUpper())
+            // Names are compared after upper-casing in the invariant culture, so "TextRun" and
+            // "textrun" both select the text run helper whatever the thread's culture; a null name
+            // throws here before any case is tried.
+            switch (elementName.ToUpperInvariant())
             {
                 case "TEXTRUN":
                     return new TextRunStyleAdapter();

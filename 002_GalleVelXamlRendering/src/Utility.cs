@@ -78,7 +78,7 @@ namespace GalleVel.XamlRendering
                     }
                     else
                     {
-                        sb.Append(null == parameterValue ? "" : p.Instance.Value.ToString());
+                        sb.Append(null == p.Instance.Value ? "" : p.Instance.Value.ToString());
                     }
                     first = false;
                 }

@@ -70,8 +70,7 @@ namespace GalleVel.XamlRendering
                 }
                 else if (request.Headers["Accept-encoding"].Contains("identity"))
                 {
-                    response.Filter = new GZipStream(response.Filter, CompressionMode.Compress, true);
-                    response.AppendHeader("Content-encoding", "gzip");
+                    // Identity asks for the response as it is: no filter and no Content-encoding.
                 }
             }
         }

@@ -115,7 +115,7 @@ namespace GalleVel.XamlRendering
 				writer.WriteAttributeString("StrokeDashArray", "3 4");
 			}
 
-			writer.WriteAttributeString("StrokeThickness", XamlWriter.ToPixels(style.GetBorderWidth()).ToString());
+			writer.WriteAttributeString("StrokeThickness", XamlWriter.ToPixels(style.GetBorderWidth()).ToString(CultureInfo.InvariantCulture));
 		}
 	}
 
@@ -142,7 +142,7 @@ namespace GalleVel.XamlRendering
         {
             if(System.Globalization.CultureInfo.CurrentUICulture == null)
                 return "1033";
-            else return GetLocaleId(System.Globalization.CultureInfo.CurrentUICulture.ToString().Trim());
+            else return GetLocaleId(System.Globalization.CultureInfo.CurrentUICulture.ToString().Trim().ToLowerInvariant());
         }
 
 		internal static string GetLocaleId(string language)
@@ -241,7 +241,7 @@ namespace GalleVel.XamlRendering
 		{
 			if (String.IsNullOrEmpty(s))
 				return s;
-			string output = s.Replace("&amp;", "&").Replace("&lt;", "<").Replace("&gt;", ">").Replace("&apos;", "'").Replace("&quot;", "\"");
+			string output = s.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&apos;", "'").Replace("&quot;", "\"").Replace("&amp;", "&");
 			return output;
 		}
 

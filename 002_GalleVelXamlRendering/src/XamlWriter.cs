@@ -29,6 +29,11 @@ namespace GalleVel.XamlRendering
     {
         internal int CurrentHeight;
 
+        /// <summary>
+        /// How many elements WriteStartElement has opened that WriteEndElement has not yet closed.
+        /// </summary>
+        internal int Depth;
+
         private string _ReportName;
         internal string ReportName
         {
@@ -273,6 +278,7 @@ namespace GalleVel.XamlRendering
         internal void WriteEndElement()
         {
             this.Writer.WriteEndElement();
+            Depth--;
         }
 
         /// <summary>
@@ -336,6 +342,7 @@ namespace GalleVel.XamlRendering
         internal void WriteStartElement(string name)
         {
             this.Writer.WriteStartElement(name);
+            Depth++;
         }
 
         /// <summary>
@@ -422,12 +429,12 @@ namespace GalleVel.XamlRendering
                                 {
                                     ImageFormat imageFormat;
                                     if (
-                                        image.RawFormat == ImageFormat.Bmp ||
-                                        image.RawFormat == ImageFormat.Tiff ||
-                                        image.RawFormat == ImageFormat.MemoryBmp ||
-                                        image.RawFormat == ImageFormat.Jpeg ||
-                                        image.RawFormat == ImageFormat.Tiff ||
-                                        image.RawFormat == ImageFormat.Exif
+                                        image.RawFormat.Equals(ImageFormat.Bmp) ||
+                                        image.RawFormat.Equals(ImageFormat.Tiff) ||
+                                        image.RawFormat.Equals(ImageFormat.MemoryBmp) ||
+                                        image.RawFormat.Equals(ImageFormat.Jpeg) ||
+                                        image.RawFormat.Equals(ImageFormat.Tiff) ||
+                                        image.RawFormat.Equals(ImageFormat.Exif)
                                         )
                                     {
                                         imageFormat = ImageFormat.Jpeg;
@@ -446,8 +453,8 @@ namespace GalleVel.XamlRendering
 
 
                             writer.WriteStartElement("Canvas");
-                            writer.WriteAttributeString("Width", parentWidth.ToString());
-                            writer.WriteAttributeString("Height", parentHeight.ToString());
+                            writer.WriteAttributeString("Width", parentWidth.ToString(CultureInfo.InvariantCulture));
+                            writer.WriteAttributeString("Height", parentHeight.ToString(CultureInfo.InvariantCulture));
                             writer.WriteAttributeString("Canvas.ZIndex", "-1");
                             if (gridRow >= 0 && gridColumn >= 0)
                             {
@@ -472,7 +479,7 @@ namespace GalleVel.XamlRendering
                             writer.WriteAttributeString("Tag", "BackgroundImage");
                             // Clipping to the parent rectangle hides the parts of tiles that run
                             // past its right and bottom edges.
-                            writer.WriteRaw(string.Format("<Canvas.Clip><RectangleGeometry><RectangleGeometry.Rect><Rect X=\"0\" Y=\"0\" Width=\"{0}\" Height=\"{1}\"/></RectangleGeometry.Rect></RectangleGeometry></Canvas.Clip>", parentWidth, parentHeight));
+                            writer.WriteRaw(string.Format(CultureInfo.InvariantCulture, "<Canvas.Clip><RectangleGeometry><RectangleGeometry.Rect><Rect X=\"0\" Y=\"0\" Width=\"{0}\" Height=\"{1}\"/></RectangleGeometry.Rect></RectangleGeometry></Canvas.Clip>", parentWidth, parentHeight));
 
 
                             writer.Document.Resources.Add(resourceName, new ResourceEx(mimeType, imageBytes));
@@ -556,12 +563,12 @@ namespace GalleVel.XamlRendering
             writer.WriteStartElement("Image");
             writer.WriteAttributeString("HorizontalAlignment", "Left");
             writer.WriteAttributeString("VerticalAlignment", "Top");
-            writer.WriteAttributeString("Canvas.Left", left.ToString());
-            writer.WriteAttributeString("Canvas.Top", top.ToString());
+            writer.WriteAttributeString("Canvas.Left", left.ToString(CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("Canvas.Top", top.ToString(CultureInfo.InvariantCulture));
             writer.WriteAttributeString("Stretch", stretch);
 
-            writer.WriteAttributeString("Width", imageWidth.ToString());
-            writer.WriteAttributeString("Height", imageHeight.ToString());
+            writer.WriteAttributeString("Width", imageWidth.ToString(CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("Height", imageHeight.ToString(CultureInfo.InvariantCulture));
             writer.WriteEndElement();
         }
         #endregion

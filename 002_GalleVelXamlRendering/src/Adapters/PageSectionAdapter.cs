@@ -51,13 +51,13 @@ namespace GalleVel.XamlRendering.Adapters
                     foreach (ReportItem item in this.itemsAdapter.Items)
                     {
                         // An item raises the running maximum only when it has both Top and Height,
-                        // passes both visibility tests, and its bottom edge is strictly greater
-                        // than the current result.
+                        // is neither hidden nor currently hidden, and its bottom edge is strictly
+                        // greater than the current result.
                         if ((item != null)
                             && (item.Height != null)
                             && (item.Top != null)
-                            && ((item.Visibility == null) || item.Visibility.Hidden.Value)
-                            && ((item.Instance.Visibility == null) || item.Instance.Visibility.CurrentlyHidden)
+                            && ((item.Visibility == null) || !item.Visibility.Hidden.Value)
+                            && ((item.Instance.Visibility == null) || !item.Instance.Visibility.CurrentlyHidden)
                             && (item.Top.ToMillimeters() + item.Height.ToMillimeters() > result.ToMillimeters()))
                         {
                             result = ReportSize.FromMillimeters(item.Top.ToMillimeters() + item.Height.ToMillimeters());

@@ -4,8 +4,8 @@
  * usable body size from the interactive page size minus the margins and, for height, minus the
  * header and footer. Write is called once per page; the body adapter keeps its progress between
  * calls, CanWrite reports whether more body remains, and isFirtsPage is cleared after the first
- * call. When the report needs header and footer evaluation, the body is written into a Buffer
- * before the header, then replayed.
+ * call. The body is written into a Buffer before the header, then replayed, so that the header
+ * knows whether the page is the last one and the values its expressions use.
  */
 using Microsoft.ReportingServices.OnDemandReportRendering;
 using System;
@@ -131,23 +131,19 @@ namespace GalleVel.XamlRendering.Adapters
             StyleHelper.WriteBackground(writer, this.Report.Page);
 
             // Set up the page header & footer context with adjusted height/widths
-            Buffer buffer = null;
             // The body context uses the adjusted size and keeps the caller's break permission;
             // CellInfo(1, 0) places the body in the middle row.
             Context pageContext = new Context(new PageInfo(context.PageInfo, adjustedHeight, adjustedWidth, context.PageInfo.AllowBreakPage), new CellInfo(1, 0));
-            // If we need to use Report variables then fake the rendering
-            if (this.Report.NeedsHeaderFooterEvaluation)
-            {
-                // The body is written through the Buffer first so report values used by header and
-                // footer expressions are evaluated before the header is drawn; ReWrite is then
-                // called in the body's place instead of writing the body a second time.
-                buffer = new Buffer(body);
-                buffer.Write(writer, pageContext, true);
-            }
+            // The body is written through the Buffer first, so that whether this is the last page,
+            // and the report values used by header and footer expressions, are known before the
+            // header is drawn; ReWrite is then called in the body's place instead of writing the
+            // body a second time.
+            Buffer buffer = new Buffer(body);
+            buffer.Write(writer, pageContext, true);
 
             ReportSize[] heights = new ReportSize[] { this.header.Height, body.Height, footer.Height };
 
-            // The page counts as last when the body reports nothing left to write at this point.
+            // The page counts as last when the body has nothing left to write after this page.
             bool isLastPage = !CanWrite(context);
             // Render the page header
             if (IsRender(this.header, isFirtsPage, isLastPage))
@@ -162,14 +158,7 @@ namespace GalleVel.XamlRendering.Adapters
                 heights[0] = ReportSize.FromMillimeters(0d);
             }
             // Now render the report during the normal fashion
-            if (this.Report.NeedsHeaderFooterEvaluation)
-            {
-                buffer.ReWrite(writer);
-            }
-            else
-            {
-                body.Write(writer, pageContext, true);
-            }
+            buffer.ReWrite(writer);
 
             // Render the page footer
             if (IsRender(this.footer, isFirtsPage, isLastPage))

@@ -127,7 +127,7 @@ namespace GalleVel.XamlRendering.Adapters
 
         internal void Write(XamlWriter writer, Context context, bool isMainElement)
         {
-            XamlWriter buffered = new XamlWriter(writer) { Report = writer.Report };
+            XamlWriter buffered = new XamlWriter(writer) { Report = writer.Report, ReportName = writer.ReportName };
             System.IO.StringWriter text = new System.IO.StringWriter();
             buffered.Writer = new System.Xml.XmlTextWriter(text);
             buffered.WriteStartElement("Buffer");

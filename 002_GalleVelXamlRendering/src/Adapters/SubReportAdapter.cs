@@ -16,6 +16,7 @@ namespace GalleVel.XamlRendering.Adapters
     {
         protected override void WriteInternal(XamlWriter writer, Context context)
         {
+            int depth = writer.Depth;
             try
             {
                 if (this.SubReport.Report == null)
@@ -92,8 +93,11 @@ namespace GalleVel.XamlRendering.Adapters
             }
             catch (Exception e)
             {
-                // The exception message goes through the same escaping and the same red box layout
-                // as the error path.
+                // The Grid and whatever the body left open in it are closed first, so the red box
+                // takes the sub-report's place. The exception message goes through the same
+                // escaping and the same red box layout as the error path.
+                while (writer.Depth > depth)
+                    writer.WriteEndElement();
                 writer.WriteRaw(string.Format("<Border Background=\"Red\" Canvas.Left=\"{0}\" Canvas.Top=\"{1}\"><TextBlock Text=\"{2}\"/></Border>", context.CellInfo.Left.ToString(), context.CellInfo.Top.ToString(), SecurityElement.Escape(e.Message)));
             }
         }

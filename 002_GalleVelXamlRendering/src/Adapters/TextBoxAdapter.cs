@@ -214,6 +214,7 @@ namespace GalleVel.XamlRendering.Adapters
         {
             String url = "";
             int step=0;
+            int depth = writer.Depth;
             try
             {
                 bool hasSortAction = true;
@@ -303,7 +304,7 @@ namespace GalleVel.XamlRendering.Adapters
                     && item.Paragraphs.Count == 1 && item.Paragraphs[0].TextRuns.Count > 0)
                 {
                     vertiacalAlign = item.Paragraphs[0].TextRuns[0].Style.GetVerticalAlign();
-                    if (vertiacalAlign != "")
+                    if (vertiacalAlign == "")
                         vertiacalAlign = item.Paragraphs[0].Style.GetVerticalAlign();
                     if (vertiacalAlign == "")
                         vertiacalAlign = item.Style.GetVerticalAlign();
@@ -311,7 +312,7 @@ namespace GalleVel.XamlRendering.Adapters
                 else if (item.Paragraphs.Count > 0)
                 {
                     vertiacalAlign = item.Paragraphs[0].Style.GetVerticalAlign();
-                    if (vertiacalAlign != "")
+                    if (vertiacalAlign == "")
                         vertiacalAlign = item.Style.GetVerticalAlign();
                 }
 
@@ -330,7 +331,7 @@ namespace GalleVel.XamlRendering.Adapters
                 else if (!item.CanGrow)
                 {
                     writer.WriteAttributeSize(isvertical ? "MinHeight" : "MaxWidth",
-                        context.CellInfo.Width.ToMillimeters() > 0d ? context.CellInfo.Width : item.Width);
+                        context != null && context.CellInfo != null && context.CellInfo.Width.ToMillimeters() > 0d ? context.CellInfo.Width : item.Width);
                 }
 
                 if (instance != null && instance.IsToggleParent)
@@ -493,7 +494,7 @@ namespace GalleVel.XamlRendering.Adapters
                                     Utility.AddDrillthroughParameters(actionInfo, action.Drillthrough.Parameters);
                                 }
 
-                                if (!writer.Document.Drillthrus.ContainsKey(item.Name.Replace("i", "")))
+                                if (!writer.Document.Drillthrus.ContainsKey(n))
                                     writer.Document.Drillthrus.Add(n, Utils.EncodeXML(actionInfo.ToString()));
                             }
                         }
@@ -505,9 +506,9 @@ namespace GalleVel.XamlRendering.Adapters
                     {
                         writer.WriteStartElement("HyperlinkButton");
                         vertiacalAlign = item.Paragraphs[0].TextRuns[0].Style.GetVerticalAlign();
-                        if (vertiacalAlign != "")
+                        if (vertiacalAlign == "")
                             vertiacalAlign = item.Paragraphs[0].Style.GetVerticalAlign();
-                        if (vertiacalAlign != "")
+                        if (vertiacalAlign == "")
                             vertiacalAlign = item.Style.GetVerticalAlign();
                         if (vertiacalAlign != "")
                             writer.WriteAttributeString("VerticalAlignment", vertiacalAlign);
@@ -516,7 +517,7 @@ namespace GalleVel.XamlRendering.Adapters
                         writer.WriteAttributeString("x:Name", "l" + n.Replace("-", ""));
                         writer.WriteAttributeString("NavigateUri",
                             url.EndsWith("ParameterLanguage=") ? url + Utils.GetCurrentLocaleId() : url);
-                        writer.WriteAttributeString("TargetName", "_black");
+                        writer.WriteAttributeString("TargetName", "_blank");
                         writer.WriteAttributeString("Grid.Row", "0");
                         writer.WriteAttributeString("Grid.Column", col);
 
@@ -538,7 +539,8 @@ namespace GalleVel.XamlRendering.Adapters
                     if (!string.IsNullOrEmpty(instance.Value) && !hidden)
                     {
                         writer.WriteAttributeString("x:Name", "b" + n.Replace("-", ""));
-                        writer.WriteAttributeString("Tag", context.PageInfo.PageNumber.ToString());
+                        if (context != null)
+                            writer.WriteAttributeString("Tag", context.PageInfo.PageNumber.ToString());
 
                         toolTip = instance.ToolTip;
                         if (!String.IsNullOrEmpty(toolTip))
@@ -625,13 +627,16 @@ namespace GalleVel.XamlRendering.Adapters
                     writer.WriteString(XamlRenderer.EncodeXML(e.Message + " " + step.ToString() + " " + (String.IsNullOrEmpty(e.StackTrace) ? "" : e.StackTrace)));
                     writer.WriteEndElement();
 
-                    if (url != "")
+                    // Whatever was opened inside the background Grid is closed, then the Grid
+                    // itself after its borders; when it never opened, nothing is closed.
+                    while (writer.Depth > depth + 1)
                         writer.WriteEndElement();
 
-                    writer.WriteEndElement();
-
-                    WriteBorders(writer);
-                    writer.WriteEndElement();
+                    if (writer.Depth > depth)
+                    {
+                        WriteBorders(writer);
+                        writer.WriteEndElement();
+                    }
                 }
                 catch { }
             }
@@ -646,9 +651,9 @@ namespace GalleVel.XamlRendering.Adapters
             if (item.Paragraphs.Count == 1 && item.Paragraphs[0].TextRuns.Count > 0)
             {
                 verticalAlign = item.Paragraphs[0].TextRuns[0].Style.GetVerticalAlign();
-                if (verticalAlign != "")
+                if (verticalAlign == "")
                     verticalAlign = item.Paragraphs[0].Style.GetVerticalAlign();
-                if (verticalAlign != "")
+                if (verticalAlign == "")
                     verticalAlign = item.Style.GetVerticalAlign();
                 if (verticalAlign != "")
                     writer.WriteAttributeString("VerticalAlignment", verticalAlign);
@@ -695,7 +700,7 @@ namespace GalleVel.XamlRendering.Adapters
             else if (item.Paragraphs.Count > 0)
             {
                 verticalAlign = item.Paragraphs[0].Style.GetVerticalAlign();
-                if (verticalAlign != "")
+                if (verticalAlign == "")
                     verticalAlign = item.Style.GetVerticalAlign();
                 if (verticalAlign != "")
                     writer.WriteAttributeString("VerticalAlignment", verticalAlign);
