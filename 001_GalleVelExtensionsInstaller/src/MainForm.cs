@@ -495,6 +495,7 @@ namespace GalleVel.Extensions.Installer
             string version = rsSetupKeyOpened.GetValue(MSqlRsVersionValueKey) as string;
             string sqlPath = (string)rsSetupKeyOpened.GetValue(MSqlRsSQLPathValueKey);
             string ProductName = GetProductName((string)rsSetupKeyOpened.GetValue(MSqlRsProductValueKey));
+            rsSetupKeyOpened.Close();
 
             if (version == null || sqlPath == null || ProductName == null)
               continue;
@@ -502,7 +503,9 @@ namespace GalleVel.Extensions.Installer
             // Add an extension
             AddExtension(instanceName, valueKey, version, sqlPath, ProductName);
           }
+          key.Close();
         }
+        softkey.Close();
 
         // Check 32 bit registry on 64 Bit OS
         bool systemIs64bit = CheckOSBitness.Is64BitOperatingSystem();
@@ -672,6 +675,7 @@ namespace GalleVel.Extensions.Installer
       }
       catch (Exception ex)
       {
+        this.LoadExtensions();
         MessageBox.Show(ex.Message);
       }
     }
@@ -803,6 +807,7 @@ namespace GalleVel.Extensions.Installer
       ObjectQuery Query = new ObjectQuery("Select * from Win32_Service");
       ManagementObjectSearcher Searcher = new ManagementObjectSearcher(Scope, Query);
       ManagementObjectCollection collection = null;
+      bool restarted = false;
 
       try
       {
@@ -810,7 +815,7 @@ namespace GalleVel.Extensions.Installer
 
         foreach (ManagementObject WmiObject in collection)
         {
-          if (WmiObject.Properties["PathName"].Value.ToString().ToLower().IndexOf(servicePath.ToLower()) > 0)
+          if (Convert.ToString(WmiObject.Properties["PathName"].Value).ToLower().IndexOf(servicePath.ToLower()) >= 0)
           {
             try
             {
@@ -824,6 +829,7 @@ namespace GalleVel.Extensions.Installer
             try
             {
               object r = WmiObject.InvokeMethod("StartService", null);
+              restarted |= Convert.ToUInt32(r) == 0;
             }
             catch (Exception ex)
             {
@@ -833,7 +839,7 @@ namespace GalleVel.Extensions.Installer
             }
           }
           else if (version < 10 &&
-              WmiObject.Properties["PathName"].Value.ToString().ToLower().IndexOf("inetinfo.exe") > 0)
+              Convert.ToString(WmiObject.Properties["PathName"].Value).ToLower().IndexOf("inetinfo.exe") > 0)
           {
             try
             {
@@ -847,6 +853,7 @@ namespace GalleVel.Extensions.Installer
             try
             {
               object r = WmiObject.InvokeMethod("StartService", null);
+              restarted |= Convert.ToUInt32(r) == 0;
             }
             catch (Exception ex)
             {
@@ -856,7 +863,7 @@ namespace GalleVel.Extensions.Installer
             }
           }
         }
-        MessageBox.Show("SSRS has been restarted.");
+        MessageBox.Show(restarted ? "SSRS has been restarted." : "No SSRS service could be restarted.");
       }
       catch (Exception ex)
       {
