@@ -202,7 +202,6 @@ namespace Microsoft.ReportingServices.OnDemandReportRendering
         public string Name { get; set; }
         public Page Page { get; set; }
         public Body Body { get; set; }
-        public bool NeedsHeaderFooterEvaluation { get; set; }
         public int AutoRefresh { get; set; }
         public int PageNumber { get; private set; }
         public int TotalPages { get; private set; }
