@@ -4,8 +4,8 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
-dotnet build 001_GalleVelExtensionsInstaller/GalleVelExtensionsInstaller.csproj -nologo -v quiet
+dotnet build GalleVelExtensionsInstaller/GalleVelExtensionsInstaller.csproj -nologo -v quiet
 dotnet build stubs/SsrsSetup/SsrsSetup.csproj -nologo -v quiet
 mono stubs/SsrsSetup/bin/Debug/SsrsSetup.exe "${1:-SQL2000}" "${2:-8.0.2039}" "${3:-/tmp/ssrs/${1:-SQL2000}}"
-installer=001_GalleVelExtensionsInstaller/bin/Debug/GalleVel.Extensions.Installer.exe
+installer=GalleVelExtensionsInstaller/bin/Debug/GalleVel.Extensions.Installer.exe
 if [ -n "${DISPLAY:-}" ]; then mono "$installer"; else xvfb-run -a mono "$installer"; fi
