@@ -74,7 +74,6 @@ namespace GalleVel.XamlRendering
 	{
 		internal override void ApplyStyle(XamlWriter writer, Style style)
 		{
-			TextAlignmentEnum horzAlign = style.GetTextAlign();
 			string vertAlignString = style.GetVerticalAlign();
 			if (vertAlignString != "")
 			{

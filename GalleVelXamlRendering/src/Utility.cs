@@ -14,7 +14,7 @@ namespace GalleVel.XamlRendering
     {
         // The 2 are almost duplicate functions, but perform differently.  1 for when the ROM value was a non expresion
         // this would happen when items are in the body( not tablix or list ), and if in a tablix or list but not inside a cell
-        internal static byte? GetNonCompiledEnumProp(byte styleAttributeRplId, StyleAttributeNames styleAttributeName, Style style, StyleInstance styleIntance)
+        internal static byte? GetNonCompiledEnumProp(byte styleAttributeRplId, StyleAttributeNames styleAttributeName, Style style, StyleInstance styleInstance)
         {
             if (style != null)
             {
@@ -26,9 +26,9 @@ namespace GalleVel.XamlRendering
                 if (!styleProp.IsExpression)
                      return Utility.GetStylePropByte(styleAttributeRplId, styleProp);
 
-                else if(styleIntance != null) // if style prop is an expression
+                else if(styleInstance != null) // if style prop is an expression
                 {                    
-                    object instanceStyleProp = styleIntance[styleAttributeName];
+                    object instanceStyleProp = styleInstance[styleAttributeName];
 
                     if(instanceStyleProp != null)
                     {

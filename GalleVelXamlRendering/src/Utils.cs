@@ -104,16 +104,14 @@ namespace GalleVel.XamlRendering
 		{
 			if (String.IsNullOrEmpty(s))
 				return s;
-			string output = s.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("'", "&apos;").Replace("\"", "&quot;");
-			return output;
+			return s.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("'", "&apos;").Replace("\"", "&quot;");
 		}
 
 		internal static string DecodeXML(string s)
 		{
 			if (String.IsNullOrEmpty(s))
 				return s;
-			string output = s.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&apos;", "'").Replace("&quot;", "\"").Replace("&amp;", "&");
-			return output;
+			return s.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&apos;", "'").Replace("&quot;", "\"").Replace("&amp;", "&");
 		}
 
 		#endregion XML Encoding

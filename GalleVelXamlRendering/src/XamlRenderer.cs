@@ -173,18 +173,18 @@ namespace GalleVel.XamlRendering
                             if (string.IsNullOrEmpty(key) || string.IsNullOrEmpty(xWriter.Document.Toggles[key]))
                                 continue;
 
-                            NameStream.Write(bytes1, 0, bytes1.Length);
+                            NameStream.Write(namedTextBlockStart, 0, namedTextBlockStart.Length);
                             data = Encoding.UTF8.GetBytes("t" + key.Replace("-", ""));
                             NameStream.Write(data, 0, data.Length);
-                            NameStream.Write(bytes3, 0, bytes3.Length);
+                            NameStream.Write(textAttributeStart, 0, textAttributeStart.Length);
                             data = Encoding.UTF8.GetBytes(xWriter.Document.Toggles[key]);
                             NameStream.Write(data, 0, data.Length);
-                            NameStream.Write(bytes4, 0, bytes4.Length);
+                            NameStream.Write(textBlockEnd, 0, textBlockEnd.Length);
                         }
                         catch { }
                     }
                 }
-                NameStream.Write(bytes7, 0, bytes7.Length);
+                NameStream.Write(stackPanelEnd, 0, stackPanelEnd.Length);
                 data = Encoding.UTF8.GetBytes("\r\n<StackPanel x:Name=\"CanvasItems\" Orientation=\"Vertical\" Visibility=\"Collapsed\">");
                 NameStream.Write(data, 0, data.Length);
                 if (xWriter.Document.CanvasItems != null && xWriter.Document.CanvasItems.Count > 0)
@@ -196,18 +196,18 @@ namespace GalleVel.XamlRendering
                             if (string.IsNullOrEmpty(key) || string.IsNullOrEmpty(xWriter.Document.CanvasItems[key]))
                                 continue;
 
-                            NameStream.Write(bytes1, 0, bytes1.Length);
+                            NameStream.Write(namedTextBlockStart, 0, namedTextBlockStart.Length);
                             data = Encoding.UTF8.GetBytes(key);
                             NameStream.Write(data, 0, data.Length);
-                            NameStream.Write(bytes3, 0, bytes3.Length);
+                            NameStream.Write(textAttributeStart, 0, textAttributeStart.Length);
                             data = Encoding.UTF8.GetBytes(xWriter.Document.CanvasItems[key]);
                             NameStream.Write(data, 0, data.Length);
-                            NameStream.Write(bytes4, 0, bytes4.Length);
+                            NameStream.Write(textBlockEnd, 0, textBlockEnd.Length);
                         }
                         catch { }
                     }
                 }
-                NameStream.Write(bytes7, 0, bytes7.Length);
+                NameStream.Write(stackPanelEnd, 0, stackPanelEnd.Length);
 
 
                 data = Encoding.UTF8.GetBytes("\r\n<StackPanel x:Name=\"TextBoxes\" Orientation=\"Vertical\" Visibility=\"Collapsed\">");
@@ -221,42 +221,42 @@ namespace GalleVel.XamlRendering
                             if (string.IsNullOrEmpty(key) || string.IsNullOrEmpty(xWriter.Document.TextBoxList[key]))
                                 continue;
 
-                            NameStream.Write(bytes1, 0, bytes1.Length);
+                            NameStream.Write(namedTextBlockStart, 0, namedTextBlockStart.Length);
                             data = Encoding.UTF8.GetBytes("q" + key.Replace("-", ""));
                             NameStream.Write(data, 0, data.Length);
-                            NameStream.Write(bytes3, 0, bytes3.Length);
+                            NameStream.Write(textAttributeStart, 0, textAttributeStart.Length);
                             data = Encoding.UTF8.GetBytes(EncodeXML(xWriter.Document.TextBoxList[key]));
                             NameStream.Write(data, 0, data.Length);
-                            NameStream.Write(bytes4, 0, bytes4.Length);
+                            NameStream.Write(textBlockEnd, 0, textBlockEnd.Length);
                         }
                         catch { }
                     }
                 }
-                NameStream.Write(bytes7, 0, bytes7.Length);
+                NameStream.Write(stackPanelEnd, 0, stackPanelEnd.Length);
 
                 data = Encoding.UTF8.GetBytes("\r\n<StackPanel x:Name=\"Sorts\" Orientation=\"Vertical\" Visibility=\"Collapsed\">");
                 NameStream.Write(data, 0, data.Length);
                 if (xWriter.Document.Sorts != null && xWriter.Document.Sorts.Count > 0)
                 {
-                    foreach (string _key in xWriter.Document.Sorts.Keys)
+                    foreach (string key in xWriter.Document.Sorts.Keys)
                     {
                         try
                         {
-                            if (string.IsNullOrEmpty(_key) || string.IsNullOrEmpty(xWriter.Document.Sorts[_key]))
+                            if (string.IsNullOrEmpty(key) || string.IsNullOrEmpty(xWriter.Document.Sorts[key]))
                                 continue;
 
-                            NameStream.Write(bytes1, 0, bytes1.Length);
-                            data = Encoding.UTF8.GetBytes("s" + _key.Replace("-", ""));
+                            NameStream.Write(namedTextBlockStart, 0, namedTextBlockStart.Length);
+                            data = Encoding.UTF8.GetBytes("s" + key.Replace("-", ""));
                             NameStream.Write(data, 0, data.Length);
-                            NameStream.Write(bytes3, 0, bytes3.Length);
-                            data = Encoding.UTF8.GetBytes(xWriter.Document.Sorts[_key]);
+                            NameStream.Write(textAttributeStart, 0, textAttributeStart.Length);
+                            data = Encoding.UTF8.GetBytes(xWriter.Document.Sorts[key]);
                             NameStream.Write(data, 0, data.Length);
-                            NameStream.Write(bytes4, 0, bytes4.Length);
+                            NameStream.Write(textBlockEnd, 0, textBlockEnd.Length);
                         }
                         catch { }
                     }
                 }
-                NameStream.Write(bytes7, 0, bytes7.Length);
+                NameStream.Write(stackPanelEnd, 0, stackPanelEnd.Length);
 
                 data = Encoding.UTF8.GetBytes("\r\n<StackPanel x:Name=\"DrillthruLinks\" Orientation=\"Vertical\" Visibility=\"Collapsed\">");
                 NameStream.Write(data, 0, data.Length);
@@ -269,41 +269,41 @@ namespace GalleVel.XamlRendering
                             if (string.IsNullOrEmpty(key) || string.IsNullOrEmpty(xWriter.Document.Drillthrus[key]))
                                 continue;
 
-                            NameStream.Write(bytes1, 0, bytes1.Length);
+                            NameStream.Write(namedTextBlockStart, 0, namedTextBlockStart.Length);
                             data = Encoding.UTF8.GetBytes("h" + key.Replace("-", ""));
                             NameStream.Write(data, 0, data.Length);
-                            NameStream.Write(bytes3, 0, bytes3.Length);
+                            NameStream.Write(textAttributeStart, 0, textAttributeStart.Length);
                             data = Encoding.UTF8.GetBytes(xWriter.Document.Drillthrus[key]);
                             NameStream.Write(data, 0, data.Length);
-                            NameStream.Write(bytes4, 0, bytes4.Length);
+                            NameStream.Write(textBlockEnd, 0, textBlockEnd.Length);
                         }
                         catch { }
                     }
                 }
-                NameStream.Write(bytes7, 0, bytes7.Length);
+                NameStream.Write(stackPanelEnd, 0, stackPanelEnd.Length);
                 data = Encoding.UTF8.GetBytes("\r\n<StackPanel x:Name=\"ImageMaps\" Orientation=\"Vertical\" Visibility=\"Collapsed\">");
                 NameStream.Write(data, 0, data.Length);
                 if (xWriter.Document.ImageMaps != null && xWriter.Document.ImageMaps.Count > 0)
                 {
-                    foreach (string _key in xWriter.Document.ImageMaps.Keys)
+                    foreach (string key in xWriter.Document.ImageMaps.Keys)
                     {
                         try
                         {
-                            if (string.IsNullOrEmpty(_key) || string.IsNullOrEmpty(xWriter.Document.ImageMaps[_key]))
+                            if (string.IsNullOrEmpty(key) || string.IsNullOrEmpty(xWriter.Document.ImageMaps[key]))
                                 continue;
 
-                            NameStream.Write(bytes1, 0, bytes1.Length);
-                            data = Encoding.UTF8.GetBytes("m" + _key.Replace("-", ""));
+                            NameStream.Write(namedTextBlockStart, 0, namedTextBlockStart.Length);
+                            data = Encoding.UTF8.GetBytes("m" + key.Replace("-", ""));
                             NameStream.Write(data, 0, data.Length);
-                            NameStream.Write(bytes3, 0, bytes3.Length);
-                            data = Encoding.UTF8.GetBytes(xWriter.Document.ImageMaps[_key]);
+                            NameStream.Write(textAttributeStart, 0, textAttributeStart.Length);
+                            data = Encoding.UTF8.GetBytes(xWriter.Document.ImageMaps[key]);
                             NameStream.Write(data, 0, data.Length);
-                            NameStream.Write(bytes4, 0, bytes4.Length);
+                            NameStream.Write(textBlockEnd, 0, textBlockEnd.Length);
                         }
                         catch { }
                     }
                 }
-                NameStream.Write(bytes7, 0, bytes7.Length);
+                NameStream.Write(stackPanelEnd, 0, stackPanelEnd.Length);
 
                 data = Encoding.UTF8.GetBytes("\r\n<StackPanel x:Name=\"DocumentMap\" Orientation=\"Vertical\" Visibility=\"Collapsed\">");
                 NameStream.Write(data, 0, data.Length);
@@ -316,25 +316,25 @@ namespace GalleVel.XamlRendering
                             if (string.IsNullOrEmpty(key) || xWriter.Document.Bookmarks[key].Length < 3 || string.IsNullOrEmpty(xWriter.Document.Bookmarks[key][0]) || string.IsNullOrEmpty(xWriter.Document.Bookmarks[key][1]) || string.IsNullOrEmpty(xWriter.Document.Bookmarks[key][2]))
                                 continue;
 
-                            NameStream.Write(bytes0, 0, bytes0.Length);
-                            NameStream.Write(bytes8, 0, bytes8.Length);
+                            NameStream.Write(textBlockStart, 0, textBlockStart.Length);
+                            NameStream.Write(canvasLeftAttributeStart, 0, canvasLeftAttributeStart.Length);
                             data = Encoding.UTF8.GetBytes(xWriter.Document.Bookmarks[key][1]);
                             NameStream.Write(data, 0, data.Length);
-                            NameStream.Write(bytes9, 0, bytes9.Length);
+                            NameStream.Write(canvasTopAttributeStart, 0, canvasTopAttributeStart.Length);
                             data = Encoding.UTF8.GetBytes(xWriter.Document.Bookmarks[key][2]);
                             NameStream.Write(data, 0, data.Length);
-                            NameStream.Write(bytes3, 0, bytes3.Length);
+                            NameStream.Write(textAttributeStart, 0, textAttributeStart.Length);
                             data = Encoding.UTF8.GetBytes(Utils.EncodeXML(key));
                             NameStream.Write(data, 0, data.Length);
-                            NameStream.Write(bytes2, 0, bytes2.Length);
+                            NameStream.Write(tagAttributeStart, 0, tagAttributeStart.Length);
                             data = Encoding.UTF8.GetBytes(xWriter.Document.Bookmarks[key][0]);
                             NameStream.Write(data, 0, data.Length);
-                            NameStream.Write(bytes4, 0, bytes4.Length);
+                            NameStream.Write(textBlockEnd, 0, textBlockEnd.Length);
                         }
                         catch { }
                     }
                 }
-                NameStream.Write(bytes7, 0, bytes7.Length);
+                NameStream.Write(stackPanelEnd, 0, stackPanelEnd.Length);
 
                 data = Encoding.UTF8.GetBytes("\r\n<StackPanel x:Name=\"Resources\" Orientation=\"Vertical\" Visibility=\"Collapsed\">");
                 NameStream.Write(data, 0, data.Length);
@@ -348,18 +348,18 @@ namespace GalleVel.XamlRendering
                             if (string.IsNullOrEmpty(key) || xWriter.Document.Resources[key].ResourceData.Length == 0)
                                 continue;
 
-                            NameStream.Write(bytes1, 0, bytes1.Length);
+                            NameStream.Write(namedTextBlockStart, 0, namedTextBlockStart.Length);
                             data = Encoding.UTF8.GetBytes("d" + key.Replace("-", ""));
                             NameStream.Write(data, 0, data.Length);
-                            NameStream.Write(bytes2, 0, bytes2.Length);
+                            NameStream.Write(tagAttributeStart, 0, tagAttributeStart.Length);
 
                             if (xWriter.Document.Resources[key].MimeType.ToLower() == "image/jpeg")
                             {
-                                NameStream.Write(bytes5, 0, bytes5.Length);
+                                NameStream.Write(jpegMimeType, 0, jpegMimeType.Length);
                             }
                             else if (xWriter.Document.Resources[key].MimeType.ToLower() == "image/png")
                             {
-                                NameStream.Write(bytes6, 0, bytes6.Length);
+                                NameStream.Write(pngMimeType, 0, pngMimeType.Length);
                             }
                             else
                             {
@@ -367,7 +367,7 @@ namespace GalleVel.XamlRendering
                                 NameStream.Write(data, 0, data.Length);
                             }
 
-                            NameStream.Write(bytes3, 0, bytes3.Length);
+                            NameStream.Write(textAttributeStart, 0, textAttributeStart.Length);
                             try
                             {
                                 data = Encoding.UTF8.GetBytes(Convert.ToBase64String(xWriter.Document.Resources[key].ResourceData));
@@ -378,13 +378,13 @@ namespace GalleVel.XamlRendering
                                 data = Encoding.UTF8.GetBytes(_ex.Message);
                                 NameStream.Write(data, 0, data.Length);
                             }
-                            NameStream.Write(bytes4, 0, bytes4.Length);
+                            NameStream.Write(textBlockEnd, 0, textBlockEnd.Length);
                         }
                         catch { }
                     }
                 }
-                NameStream.Write(bytes7, 0, bytes7.Length);
-                NameStream.Write(bytes7, 0, bytes7.Length);
+                NameStream.Write(stackPanelEnd, 0, stackPanelEnd.Length);
+                NameStream.Write(stackPanelEnd, 0, stackPanelEnd.Length);
 
                 data = Encoding.UTF8.GetBytes("\r\n</ScrollViewer>\r\n</UserControl>");
                 NameStream.Write(data, 0, data.Length);
@@ -505,17 +505,17 @@ namespace GalleVel.XamlRendering
             return null;
         }
 
-        static byte[] bytes0 = Encoding.UTF8.GetBytes("\r\n<TextBlock ");
+        static byte[] textBlockStart = Encoding.UTF8.GetBytes("\r\n<TextBlock ");
 
-        static byte[] bytes1 = Encoding.UTF8.GetBytes("\r\n<TextBlock x:Name=\"");
-        static byte[] bytes2 = Encoding.UTF8.GetBytes("\" Tag=\"");
-        static byte[] bytes3 = Encoding.UTF8.GetBytes("\" Text=\"");
-        static byte[] bytes4 = Encoding.UTF8.GetBytes("\" />");
-        static byte[] bytes5 = Encoding.UTF8.GetBytes("image/jpeg");
-        static byte[] bytes6 = Encoding.UTF8.GetBytes("image/png");
-        static byte[] bytes7 = Encoding.UTF8.GetBytes("\r\n</StackPanel>");
-        static byte[] bytes8 = Encoding.UTF8.GetBytes(" Canvas.Left=\"");
-        static byte[] bytes9 = Encoding.UTF8.GetBytes("\" Canvas.Top=\"");
+        static byte[] namedTextBlockStart = Encoding.UTF8.GetBytes("\r\n<TextBlock x:Name=\"");
+        static byte[] tagAttributeStart = Encoding.UTF8.GetBytes("\" Tag=\"");
+        static byte[] textAttributeStart = Encoding.UTF8.GetBytes("\" Text=\"");
+        static byte[] textBlockEnd = Encoding.UTF8.GetBytes("\" />");
+        static byte[] jpegMimeType = Encoding.UTF8.GetBytes("image/jpeg");
+        static byte[] pngMimeType = Encoding.UTF8.GetBytes("image/png");
+        static byte[] stackPanelEnd = Encoding.UTF8.GetBytes("\r\n</StackPanel>");
+        static byte[] canvasLeftAttributeStart = Encoding.UTF8.GetBytes(" Canvas.Left=\"");
+        static byte[] canvasTopAttributeStart = Encoding.UTF8.GetBytes("\" Canvas.Top=\"");
 
         static bool IsChecked = false;
         static RSACryptoServiceProvider rsaClient = null;

@@ -15,6 +15,7 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Xml;
+using GalleVel.XamlRendering.Adapters;
 using GalleVel.XamlRendering.Extension;
 using Microsoft.ReportingServices.OnDemandReportRendering;
 
@@ -90,48 +91,48 @@ namespace GalleVel.XamlRendering
         /// an EmptyAdapter, so a non-null adapter is always returned. The item is attached before
         /// return, so callers only need to call Write.
         /// </summary>
-        internal GalleVel.XamlRendering.Adapters.IAdapter CreateReportItemAdapter(ReportItem item)
+        internal IAdapter CreateReportItemAdapter(ReportItem item)
         {
-            GalleVel.XamlRendering.Adapters.ReportItemAdapter adapter;
+            ReportItemAdapter adapter;
             if (item is TextBox)
             {
-                adapter = new GalleVel.XamlRendering.Adapters.TextBoxAdapter();
+                adapter = new TextBoxAdapter();
             }
             else if (item is Microsoft.ReportingServices.OnDemandReportRendering.Rectangle)
             {
-                adapter = new GalleVel.XamlRendering.Adapters.RectangleAdapter();
+                adapter = new RectangleAdapter();
             }
             else if (item is Microsoft.ReportingServices.OnDemandReportRendering.Line)
             {
-                adapter = new GalleVel.XamlRendering.Adapters.LineAdapter();
+                adapter = new LineAdapter();
             }
             else if (item is Microsoft.ReportingServices.OnDemandReportRendering.Image)
             {
-                adapter = new GalleVel.XamlRendering.Adapters.ImageAdapter();
+                adapter = new ImageAdapter();
             }
             else if (item is Microsoft.ReportingServices.OnDemandReportRendering.Chart)
             {
-                adapter = new GalleVel.XamlRendering.Adapters.ChartAdapter();
+                adapter = new ChartAdapter();
             }
             else if (item is GaugePanel)
             {
-                adapter = new GalleVel.XamlRendering.Adapters.GaugeAdapter();
+                adapter = new GaugeAdapter();
             }
             else if (item is Map)
             {
-                adapter = new GalleVel.XamlRendering.Adapters.MapAdapter();
+                adapter = new MapAdapter();
             }
             else if (item is Tablix)
             {
-                adapter = new GalleVel.XamlRendering.Adapters.TablixAdapter();
+                adapter = new TablixAdapter();
             }
             else if (item is Microsoft.ReportingServices.OnDemandReportRendering.SubReport)
             {
-                adapter = new GalleVel.XamlRendering.Adapters.SubReportAdapter();
+                adapter = new SubReportAdapter();
             }
             else
             {
-                adapter = new GalleVel.XamlRendering.Adapters.EmptyAdapter();
+                adapter = new EmptyAdapter();
             }
 
             adapter.ReportItem = item;
@@ -195,7 +196,7 @@ namespace GalleVel.XamlRendering
         /// Points to pixels at 96 DPI with 72 points per inch, so 72pt is 96px and 9pt is 12px; a
         /// null size counts as zero.
         /// </summary>
-        internal static double ToPixels(Microsoft.ReportingServices.OnDemandReportRendering.ReportSize reportSize)
+        internal static double ToPixels(ReportSize reportSize)
         {
             if (reportSize == null)
             {
@@ -204,7 +205,7 @@ namespace GalleVel.XamlRendering
             return reportSize.ToPoints() * 96 / 72;
         }
 
-        internal static double PointsToPixes(double point)
+        internal static double PointsToPixels(double point)
         {
             return point * 96 / 72;
         }
@@ -215,10 +216,10 @@ namespace GalleVel.XamlRendering
         /// </summary>
         internal static int PointsToRoundPixels(double point)
         {
-            return (int)(Math.Round(PointsToPixes(point) * 1000) / 1000);
+            return (int)(Math.Round(PointsToPixels(point) * 1000) / 1000);
         }
 
-        internal static int ToRoundPixels(Microsoft.ReportingServices.OnDemandReportRendering.ReportSize reportSize)
+        internal static int ToRoundPixels(ReportSize reportSize)
         {
             return (int)(Math.Round(ToPixels(reportSize) * 1000) / 1000);
         }
@@ -226,9 +227,9 @@ namespace GalleVel.XamlRendering
         /// <summary>
         /// Inverse of ToPixels by way of millimetres: 96px → 25.4mm, a ReportSize of one inch.
         /// </summary>
-        internal static Microsoft.ReportingServices.OnDemandReportRendering.ReportSize ReportSizeFromPixels(double value)
+        internal static ReportSize ReportSizeFromPixels(double value)
         {
-            return Microsoft.ReportingServices.OnDemandReportRendering.ReportSize.FromMillimeters(PixelsToMillimeters(value));
+            return ReportSize.FromMillimeters(PixelsToMillimeters(value));
         }
 
         internal static double PixelsToMillimeters(double value)
@@ -305,11 +306,11 @@ namespace GalleVel.XamlRendering
                 // An empty stream stores nothing for this page number.
                 if (size > 0)
                 {
-                    byte[] buffers = new byte[this.Writer.BaseStream.Length];
+                    byte[] buffers = new byte[size];
 
                     // Rewind, because writing left the position at the end of the stream.
                     this.Writer.BaseStream.Position = 0;
-                    this.Writer.BaseStream.Read(buffers, 0, (Int32)this.Writer.BaseStream.Length);
+                    this.Writer.BaseStream.Read(buffers, 0, size);
 
                     // The page is stored under pageNumber in the shared Document, tagged with the
                     // document's id.
@@ -334,7 +335,7 @@ namespace GalleVel.XamlRendering
         /// The adapter for the item's type writes back through this same writer, so its markup
         /// lands inside the current page.
         /// </summary>
-        internal void WriteReportItem(GalleVel.XamlRendering.Adapters.Context context, ReportItem item)
+        internal void WriteReportItem(Context context, ReportItem item)
         {
             CreateReportItemAdapter(item).Write(this, context, false);
         }
@@ -510,12 +511,12 @@ namespace GalleVel.XamlRendering
                                         // Clip draws one tile at native size at the origin, and
                                         // the canvas clip cuts off anything larger than the
                                         // parent.
-                                        WriteImage(writer, imageWidth, imageHeight, 0 * imageWidth, 0 * imageHeight, "None");
+                                        WriteImage(writer, imageWidth, imageHeight, 0, 0, "None");
                                         break;
                                     case BackgroundRepeatTypes.Fit:
                                         // Fit draws one image sized to the parent; Uniform stretch
                                         // keeps the aspect ratio within that box.
-                                        WriteImage(writer, parentWidth, parentHeight, 0 * imageWidth, 0 * imageHeight, "Uniform");
+                                        WriteImage(writer, parentWidth, parentHeight, 0, 0, "Uniform");
                                         break;
                                     case BackgroundRepeatTypes.RepeatX:
                                         // RepeatX draws a single row along the top edge; RepeatY

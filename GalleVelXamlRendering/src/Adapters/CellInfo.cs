@@ -25,7 +25,7 @@ namespace GalleVel.XamlRendering.Adapters
 			RowSpan = rowSpan;
 			ColumnSpan = columnSpan;
             Height = ReportSize.FromMillimeters(0);
-            Width = ReportSize.FromMillimeters(0); ;
+            Width = ReportSize.FromMillimeters(0);
 			Left = left;
 			Top = top;
 			ZIndex = zIndex;

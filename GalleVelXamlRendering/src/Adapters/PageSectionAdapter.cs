@@ -136,7 +136,7 @@ namespace GalleVel.XamlRendering.Adapters
         {
             // Write reads the section's Style without a null check, so it expects an adapter that
             // was built with a section.
-            PageSection pageSection = (PageSection)this.PageSection;
+            PageSection pageSection = this.PageSection;
             // The background is written before the items. The size is converted to pixels, and
             // Height is recomputed from the items at this call.
             XamlWriter.WriteBackgroundImage(

@@ -70,8 +70,8 @@ namespace GalleVel.XamlRendering.Adapters
                                       0, 0, 0, 0);
 
             // Write the borders
-            BorderDefinition borderContext = new BorderDefinition(this.ReportItem);
-            borderContext.WriteBorders(writer);
+            BorderDefinition borderDefinition = new BorderDefinition(this.ReportItem);
+            borderDefinition.WriteBorders(writer);
 
             // Write the ReportItem's children
             bool hasItems = this.itemsAdapter.Items.Count > 0;

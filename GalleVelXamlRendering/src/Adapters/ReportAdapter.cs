@@ -3,7 +3,7 @@
  * that holds the page header, body and page footer in rows 0, 1 and 2. The constructor derives the
  * usable body size from the interactive page size minus the margins and, for height, minus the
  * header and footer. Write is called once per page; the body adapter keeps its progress between
- * calls, CanWrite reports whether more body remains, and isFirtsPage is cleared after the first
+ * calls, CanWrite reports whether more body remains, and isFirstPage is cleared after the first
  * call. The body is written into a Buffer before the header, then replayed, so that the header
  * knows whether the page is the last one and the values its expressions use.
  */
@@ -24,7 +24,7 @@ namespace GalleVel.XamlRendering.Adapters
         /// True until the first Write finishes; it decides first-page printing of the header and
         /// footer.
         /// </summary>
-        bool isFirtsPage = true;
+        bool isFirstPage = true;
 
         internal ReportAdapter(Report report)
         {
@@ -64,14 +64,14 @@ namespace GalleVel.XamlRendering.Adapters
         /// PrintOnLastPage decides unless a first page already matched. For example, a one-page
         /// report with PrintOnFirstPage false and PrintOnLastPage true renders the section.
         /// </summary>
-        private bool IsRender(PageSectionAdapter psa, bool isFirtsPage, bool isLastPage)
+        private bool IsRender(PageSectionAdapter psa, bool isFirstPage, bool isLastPage)
         {
             if (psa.PageSection != null)
             {
-                if (isFirtsPage || isLastPage)
+                if (isFirstPage || isLastPage)
                 {
 
-                    if (psa.PageSection.PrintOnFirstPage && isFirtsPage)
+                    if (psa.PageSection.PrintOnFirstPage && isFirstPage)
                         return true;
                     if (psa.PageSection.PrintOnLastPage)
                         return isLastPage;
@@ -146,7 +146,7 @@ namespace GalleVel.XamlRendering.Adapters
             // The page counts as last when the body has nothing left to write after this page.
             bool isLastPage = !CanWrite(context);
             // Render the page header
-            if (IsRender(this.header, isFirtsPage, isLastPage))
+            if (IsRender(this.header, isFirstPage, isLastPage))
             {
                 this.header.Write(writer, new Context(new PageInfo(context.PageInfo, this.header.Height, adjustedWidth, false), new CellInfo(0, 0)), true);
                 // The collected heights become the MinHeight of the three rows; a skipped section
@@ -161,7 +161,7 @@ namespace GalleVel.XamlRendering.Adapters
             buffer.ReWrite(writer);
 
             // Render the page footer
-            if (IsRender(this.footer, isFirtsPage, isLastPage))
+            if (IsRender(this.footer, isFirstPage, isLastPage))
             {
                 this.footer.Write(writer, new Context(new PageInfo(context.PageInfo, this.footer.Height, adjustedWidth, false), new CellInfo(2, 0)), true);
                 heights[2] = this.footer.Height;
@@ -181,7 +181,7 @@ namespace GalleVel.XamlRendering.Adapters
             writer.WriteEndElement();
             writer.WriteEndElement();
             writer.WriteEndElement();
-            isFirtsPage = false;
+            isFirstPage = false;
         }
 
         private void WriteColDefinitions(XamlWriter writer)

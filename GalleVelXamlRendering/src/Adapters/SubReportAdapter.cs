@@ -25,11 +25,11 @@ namespace GalleVel.XamlRendering.Adapters
 
                     // When the instance is a SubReportInstance, a box is written only if it was
                     // processed with an error; otherwise this branch writes nothing.
-                    if (((this.ReportItem.Instance != null && this.ReportItem.Instance is SubReportInstance asrt)))
+                    if (((this.ReportItem.Instance != null && this.ReportItem.Instance is SubReportInstance subReportInstance)))
                     {
-                        if (asrt != null && asrt.ProcessedWithError)
+                        if (subReportInstance != null && subReportInstance.ProcessedWithError)
                         {
-                            header = "Error: " + asrt.ErrorCode.ToString() + " for Report Name:" + (this.SubReport.ReportName == null ? "" : this.SubReport.ReportName);
+                            header = "Error: " + subReportInstance.ErrorCode.ToString() + " for Report Name:" + (this.SubReport.ReportName == null ? "" : this.SubReport.ReportName);
                             // The text is placed into an attribute by string formatting, so
                             // SecurityElement.Escape is needed to keep quotes and angle brackets
                             // from breaking the markup.
@@ -54,13 +54,13 @@ namespace GalleVel.XamlRendering.Adapters
 
                 // One GUID with dashes stripped feeds both the element name, prefixed i, and the
                 // CanvasItems key, prefixed c.
-                var asid = Guid.NewGuid().ToString();
-                writer.WriteAttributeString("x:Name", "i" + asid.Replace("-", ""));
+                var guid = Guid.NewGuid().ToString();
+                writer.WriteAttributeString("x:Name", "i" + guid.Replace("-", ""));
                 if (context.CellInfo.UsePadding)
                 {
                     // The stored value is left|top|width|height, with width and height rounded to
                     // pixels.
-                    writer.Document.CanvasItems.Add("c" + asid.Replace("-", ""), context.CellInfo.Left.ToString() + "|" + context.CellInfo.Top.ToString() + "|" + XamlWriter.ToRoundPixels(this.ReportItem.Width).ToString() + "|" + XamlWriter.ToRoundPixels(this.ReportItem.Height).ToString());
+                    writer.Document.CanvasItems.Add("c" + guid.Replace("-", ""), context.CellInfo.Left.ToString() + "|" + context.CellInfo.Top.ToString() + "|" + XamlWriter.ToRoundPixels(this.ReportItem.Width).ToString() + "|" + XamlWriter.ToRoundPixels(this.ReportItem.Height).ToString());
                     context.CellInfo.WriteCanvasAttributes(writer);
                 }
                 else

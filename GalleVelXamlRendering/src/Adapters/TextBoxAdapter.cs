@@ -36,7 +36,7 @@ namespace GalleVel.XamlRendering.Adapters
 
         string GetCenterXY()
         {
-            return ((int)(XamlWriter.ToRoundPixels(item.Width) / 2)).ToString();
+            return (XamlWriter.ToRoundPixels(item.Width) / 2).ToString();
         }
 
         int GetParagraphCount(ParagraphInstanceCollection paragraphInstances)
@@ -158,7 +158,7 @@ namespace GalleVel.XamlRendering.Adapters
             }
         }
 
-        bool HideDublicates(Context context)
+        bool HideDuplicates(Context context)
         {
             if (context == null)
                 return false;
@@ -299,21 +299,21 @@ namespace GalleVel.XamlRendering.Adapters
                     writer.WriteStartElement("telvilio:LayoutTransformer");
 
                 //Check styles for some properties (no matter is text simple or not)
-                string vertiacalAlign = "";
+                string verticalAlign = "";
                 if (item.Paragraphs != null
                     && item.Paragraphs.Count == 1 && item.Paragraphs[0].TextRuns.Count > 0)
                 {
-                    vertiacalAlign = item.Paragraphs[0].TextRuns[0].Style.GetVerticalAlign();
-                    if (vertiacalAlign == "")
-                        vertiacalAlign = item.Paragraphs[0].Style.GetVerticalAlign();
-                    if (vertiacalAlign == "")
-                        vertiacalAlign = item.Style.GetVerticalAlign();
+                    verticalAlign = item.Paragraphs[0].TextRuns[0].Style.GetVerticalAlign();
+                    if (verticalAlign == "")
+                        verticalAlign = item.Paragraphs[0].Style.GetVerticalAlign();
+                    if (verticalAlign == "")
+                        verticalAlign = item.Style.GetVerticalAlign();
                 }
                 else if (item.Paragraphs.Count > 0)
                 {
-                    vertiacalAlign = item.Paragraphs[0].Style.GetVerticalAlign();
-                    if (vertiacalAlign == "")
-                        vertiacalAlign = item.Style.GetVerticalAlign();
+                    verticalAlign = item.Paragraphs[0].Style.GetVerticalAlign();
+                    if (verticalAlign == "")
+                        verticalAlign = item.Style.GetVerticalAlign();
                 }
 
                 // Build Output ----------------------------
@@ -354,8 +354,8 @@ namespace GalleVel.XamlRendering.Adapters
                     hasSortAction = false;
 
                     writer.WriteStartElement("Image");
-                    if (vertiacalAlign != "")
-                        writer.WriteAttributeString("VerticalAlignment", vertiacalAlign);
+                    if (verticalAlign != "")
+                        writer.WriteAttributeString("VerticalAlignment", verticalAlign);
                     else
                         writer.WriteAttributeString("VerticalAlignment", "Center");
                     writer.WriteAttributeString("Grid.Row", "0");
@@ -410,8 +410,8 @@ namespace GalleVel.XamlRendering.Adapters
                     writer.WriteAttributeString("Grid.Column", hasSortAction ? "1" : "2");
 
                     writer.WriteStartElement("Image");
-                    if (vertiacalAlign != "")
-                        writer.WriteAttributeString("VerticalAlignment", vertiacalAlign);
+                    if (verticalAlign != "")
+                        writer.WriteAttributeString("VerticalAlignment", verticalAlign);
                     else
                         writer.WriteAttributeString("VerticalAlignment", "Center");
                     writer.WriteAttributeString("Margin", "5,5,5,5");
@@ -505,13 +505,13 @@ namespace GalleVel.XamlRendering.Adapters
                     if (url != "" && item.Paragraphs != null && item.Paragraphs.Count > 0)
                     {
                         writer.WriteStartElement("HyperlinkButton");
-                        vertiacalAlign = item.Paragraphs[0].TextRuns[0].Style.GetVerticalAlign();
-                        if (vertiacalAlign == "")
-                            vertiacalAlign = item.Paragraphs[0].Style.GetVerticalAlign();
-                        if (vertiacalAlign == "")
-                            vertiacalAlign = item.Style.GetVerticalAlign();
-                        if (vertiacalAlign != "")
-                            writer.WriteAttributeString("VerticalAlignment", vertiacalAlign);
+                        verticalAlign = item.Paragraphs[0].TextRuns[0].Style.GetVerticalAlign();
+                        if (verticalAlign == "")
+                            verticalAlign = item.Paragraphs[0].Style.GetVerticalAlign();
+                        if (verticalAlign == "")
+                            verticalAlign = item.Style.GetVerticalAlign();
+                        if (verticalAlign != "")
+                            writer.WriteAttributeString("VerticalAlignment", verticalAlign);
 
                         step = 6;
                         writer.WriteAttributeString("x:Name", "l" + n.Replace("-", ""));
@@ -532,7 +532,7 @@ namespace GalleVel.XamlRendering.Adapters
                 step = 3;
 
                 // Begin Catch a specific Textbox problem
-                if (context == null || !HideDublicates(context))
+                if (context == null || !HideDuplicates(context))
                 {
                     // Begin TextBlock
                     writer.WriteStartElement("TextBlock");
