@@ -482,26 +482,24 @@ namespace GalleVel.Extensions.Installer
           foreach (string instanceName in key.GetValueNames())
           {
             //for each Reporting Services instance
-            string instanceKey = instanceName;
-
-            string valueKey = key.GetValue(instanceKey) as string;
-            if (string.IsNullOrEmpty(valueKey))
+            string instanceKey = key.GetValue(instanceName) as string;
+            if (string.IsNullOrEmpty(instanceKey))
               continue;
 
-            RegistryKey rsSetupKeyOpened = softkey.OpenSubKey(valueKey + "\\" + MSqlRsSetupKey);
+            RegistryKey rsSetupKeyOpened = softkey.OpenSubKey(instanceKey + "\\" + MSqlRsSetupKey);
             if (rsSetupKeyOpened == null)
               continue;
 
             string version = rsSetupKeyOpened.GetValue(MSqlRsVersionValueKey) as string;
             string sqlPath = (string)rsSetupKeyOpened.GetValue(MSqlRsSQLPathValueKey);
-            string ProductName = GetProductName((string)rsSetupKeyOpened.GetValue(MSqlRsProductValueKey));
+            string productName = GetProductName((string)rsSetupKeyOpened.GetValue(MSqlRsProductValueKey));
             rsSetupKeyOpened.Close();
 
-            if (version == null || sqlPath == null || ProductName == null)
+            if (version == null || sqlPath == null || productName == null)
               continue;
 
             // Add an extension
-            AddExtension(instanceName, valueKey, version, sqlPath, ProductName);
+            AddExtension(instanceName, instanceKey, version, sqlPath, productName);
           }
           key.Close();
         }
@@ -642,8 +640,6 @@ namespace GalleVel.Extensions.Installer
 
         foreach (SsrsExtensionListViewItem item in listView1.Items)
         {
-          if (helper == null)
-            continue;
           if (item.Checked)
           {
             // Enable the extension
@@ -700,12 +696,12 @@ namespace GalleVel.Extensions.Installer
 
         Cursor.Current = Cursors.WaitCursor;
 
-        LicensingDialog FLicensingDialog = new LicensingDialog();
-        FLicensingDialog.txtServerMachineName.Text = Environment.MachineName
+        LicensingDialog licensingDialog = new LicensingDialog();
+        licensingDialog.txtServerMachineName.Text = Environment.MachineName
           + (item.ssrsExtension.InstanceName.ToUpper() == "MSSQLSERVER" ? "" : "\\" + item.ssrsExtension.InstanceName);
-        FLicensingDialog.strServerNetBIOSName = Environment.MachineName;
+        licensingDialog.strServerNetBIOSName = Environment.MachineName;
 
-        FLicensingDialog.ShowDialog(this);
+        licensingDialog.ShowDialog(this);
 
         Cursor.Current = Cursors.Default;
       }
@@ -735,9 +731,9 @@ namespace GalleVel.Extensions.Installer
         SsrsExtensionListViewItem item = listView1.SelectedItems[0] as SsrsExtensionListViewItem;
         if (item == null) return;
         
-        string serialNumber = Environment.MachineName;
+        string machineName = Environment.MachineName;
 
-        ManagementScope Scope = new ManagementScope("\\\\" + serialNumber + "\\root\\cimv2");
+        ManagementScope Scope = new ManagementScope("\\\\" + machineName + "\\root\\cimv2");
         Scope.Connect();
         string myQueryString = "SELECT SerialNumber,CSName FROM Win32_OperatingSystem";
         ObjectQuery Query = new ObjectQuery(myQueryString);
@@ -746,11 +742,10 @@ namespace GalleVel.Extensions.Installer
 
         foreach (ManagementObject WmiObject in Results)
         {
-          serialNumber = (string)WmiObject["CSName"];
+          machineName = (string)WmiObject["CSName"];
           break;
         }
 
-        Scope = null;
         string LicensePath = Path.Combine(item.ssrsExtension.SqlPath, InstallerHelper.RootFolder + "\\bin");
         if (Directory.Exists(LicensePath))
         {
@@ -760,7 +755,7 @@ namespace GalleVel.Extensions.Installer
             {
               XmlDocument doc = new XmlDocument();
               doc.Load(fileLocation);
-              XmlElement ReportServerMachine = doc.DocumentElement.SelectSingleNode("XamlSSRSExtension[@Name='" + serialNumber + "']") as XmlElement;
+              XmlElement ReportServerMachine = doc.DocumentElement.SelectSingleNode("XamlSSRSExtension[@Name='" + machineName + "']") as XmlElement;
 
               if (ReportServerMachine != null)
               {
@@ -819,7 +814,7 @@ namespace GalleVel.Extensions.Installer
           {
             try
             {
-              object r = WmiObject.InvokeMethod("StopService", null);
+              WmiObject.InvokeMethod("StopService", null);
             }
             catch
             {
@@ -843,7 +838,7 @@ namespace GalleVel.Extensions.Installer
           {
             try
             {
-              object r = WmiObject.InvokeMethod("StopService", null);
+              WmiObject.InvokeMethod("StopService", null);
             }
             catch
             {
