@@ -362,17 +362,17 @@ namespace GalleVel.XamlRendering.Adapters
                     writer.WriteAttributeString("Grid.Column", "0");
                     writer.WriteAttributeString("Margin", "2,0,0,0");
 
-                    string prop = instance.ToggleState ? "Minus.png" : "Plus.png";
+                    string imageName = instance.ToggleState ? "Minus.png" : "Plus.png";
 
-                    string i2 = Guid.NewGuid().ToString();
-                    writer.WriteAttributeString("x:Name", "i" + i2.Replace("-", ""));
+                    string imageId = Guid.NewGuid().ToString();
+                    writer.WriteAttributeString("x:Name", "i" + imageId.Replace("-", ""));
 
                     writer.WriteAttributeString("Stretch", "None");
-                    if (!writer.Document.Resources.ContainsKey(prop))
-                        writer.Document.Resources.Add(i2, GetResourceImage(prop));
+                    if (!writer.Document.Resources.ContainsKey(imageName))
+                        writer.Document.Resources.Add(imageId, GetResourceImage(imageName));
 
                     // write toggleState
-                    writer.Document.Toggles.Add(i2.Replace("-", ""),
+                    writer.Document.Toggles.Add(imageId.Replace("-", ""),
                         (instance.ToggleState ? "1" : "0"));
 
                     writer.WriteAttributeString("Tag", instance.UniqueName);
@@ -416,34 +416,34 @@ namespace GalleVel.XamlRendering.Adapters
                         writer.WriteAttributeString("VerticalAlignment", "Center");
                     writer.WriteAttributeString("Margin", "5,5,5,5");
 
-                    string prop = "UnSorted";
+                    string imageName = "UnSorted";
 
-                    string i = Guid.NewGuid().ToString();
-                    writer.WriteAttributeString("x:Name", "i" + i.Replace("-", ""));
+                    string imageId = Guid.NewGuid().ToString();
+                    writer.WriteAttributeString("x:Name", "i" + imageId.Replace("-", ""));
 
                     if (instance != null)
                     {
                         switch (instance.SortState)
                         {
                             case SortOptions.Ascending:
-                                prop = "SortAsc";
+                                imageName = "SortAsc";
                                 break;
                             case SortOptions.Descending:
-                                prop = "SortDesc";
+                                imageName = "SortDesc";
                                 break;
                             default:
                                 break;
                         }
-                        prop = prop + ".png";
+                        imageName = imageName + ".png";
 
                         if (XamlWriter.ToRoundPixels(item.Height) > 27)
                             writer.WriteAttributeString("Stretch", "None");
 
-                        if (!writer.Document.Resources.ContainsKey(i))
-                            writer.Document.Resources.Add(i, GetResourceImage(prop));
+                        if (!writer.Document.Resources.ContainsKey(imageId))
+                            writer.Document.Resources.Add(imageId, GetResourceImage(imageName));
 
                         // write sortState
-                        writer.Document.Sorts.Add(i.Replace("-", ""), ((int)instance.SortState).ToString());
+                        writer.Document.Sorts.Add(imageId.Replace("-", ""), ((int)instance.SortState).ToString());
 
                         writer.WriteAttributeString("Tag", instance.UniqueName);
 
